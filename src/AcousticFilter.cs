@@ -213,7 +213,7 @@ namespace ElmeLix
             return Interlocked.Exchange(ref s_ticks, 0L);
         }
 
-        internal enum Kinds : byte { Sfx, Voice, Ocean, Other, Menu, Ambient, Outside }
+        internal enum Kinds : byte { Sfx, Voice, Ocean, Other, Menu, Ambient, Outside, Bow }
 
         // ----------------------------------------------------------------
         // Air absorption.

@@ -110,7 +110,7 @@ namespace ElmeLix {
             if (f.AnalyticActive) AnalyticWorker.Request(f, Hearing.At, sj);
           }
 
-          if (f.Hrtf && f.Placed && (f.Kind == AcousticFilter.Kinds.Fire || f.Kind == AcousticFilter.Kinds.Other
+          if (f.Hrtf && f.Placed && (f.FireLoop || f.Kind == AcousticFilter.Kinds.Other
               || f.Kind == AcousticFilter.Kinds.Voice)) {
             // An area source widens as the listener comes closer; a route's
             // spread counts too, and the base width is the floor.

@@ -209,7 +209,7 @@ namespace ElmeLix
                 // Measured later; the sound is held until then, from where it
                 // was touched if that is known.
                 Own = null;
-                Vector3 mouth;
+                Vector3 mouth = default;
                 // The touched position is used only when the sound counts as interacted and its
                 // Touch still reads a position.
                 bool fromMouth = claim != null && claim.Interacted && claim.Touch.Now(out mouth);

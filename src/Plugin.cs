@@ -21,7 +21,7 @@ namespace ElmeLix
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also the Harmony id, so UnpatchSelf removes only the patches made under it.
+        /// Also the Harmony id, so UnpatchAll(Guid) removes only the patches made under it.
         /// </summary>
         public const string Guid = "wire.valheim.acoustics";
         public const string Version = "0.8.1";
@@ -145,7 +145,7 @@ namespace ElmeLix
             Starts.Shutdown();
             Ocean.Dispose();
             Directions.Shutdown();
-            m_harmony?.UnpatchSelf();
+            m_harmony?.UnpatchAll(Guid);
         }
     }
 

@@ -7,7 +7,6 @@ using Unity.Jobs;
 using UnityEngine;
 using ElmeLix;
 
-using AudioMan = global::AudioMan;
 
 namespace ElmeLix
 {

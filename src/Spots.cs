@@ -201,10 +201,10 @@ namespace ElmeLix
                 return;
 
             // A talking NPC: its head.
-            if (TalkerAt(basePos, out Transform talker, out Vector3 head))
+            if (TalkerAt(basePos, out Transform talker, out Vector3 headAt))
             {
                 given = talker;
-                Move(made, null, head, null);
+                Move(made, null, headAt, null);
                 Note(talker.name + " head", made);
                 return;
             }

@@ -112,6 +112,7 @@ namespace ElmeLix
         private static void Travel(ZSFX z, AudioSource src, float waited)
         {
             if (src == null || !src.isActiveAndEnabled || z == null) return;
+            Declick.Prepare(src); // the clip's clicks are repaired before it starts
             // Loops start at once.
             if (src.loop)
             {

@@ -2,6 +2,9 @@ using UnityEngine;
 
 namespace ElmeLix;
 
+// The domain Summary names for the field survey; Measure only ever surveys the exterior surface.
+internal enum EmitterDomain { ExteriorSurface }
+
 internal static class EnvironmentalField
 {
     internal static bool Ready { get; private set; }
