@@ -1,6 +1,9 @@
 // The host's part: what BepInEx and the game would make. Builds a small scene from the stand-ins
 // (ground, a stone hut with a doorway, the player with the camera and its listener, the game's
 // AudioMan) and world sounds played through the game's ZSFX. The tests build their cases with it too.
+using System;
+using System.IO;
+using System.Reflection;
 using ElmeLix;
 using UnityEngine;
 
@@ -10,8 +13,14 @@ namespace Example
     {
         public static readonly int Terrain = LayerMask.NameToLayer("terrain"), Pieces = LayerMask.NameToLayer("piece");
 
-        // BepInEx's part: a manager object with the plug-in added, so its Awake runs.
-        public static Plugin Load() => new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        // BepInEx's part: every plug-in assembly in its folder is loaded, then a manager object gets
+        // the plug-in added, so its Awake runs.
+        public static Plugin Load()
+        {
+            foreach (string dll in new[] { "ProximityVoiceChat.dll", "WiresStackify.dll" })
+                if (File.Exists(Path.Combine(AppContext.BaseDirectory, dll))) Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, dll));
+            return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        }
 
         public static GameObject Box(string name, Vector3 at, Vector3 size, int layer, Transform parent = null)
         {
@@ -88,6 +97,7 @@ namespace Example
         public static ZSFX Sound(string name, Vector3 at, AudioClip clip = null, bool loop = false, bool play = true)
         {
             var go = new GameObject(name);
+            go.SetActive(false); // as a prefab's instance: the game's fields are set before ZSFX wakes
             go.transform.position = at;
             AudioSource src = go.AddComponent<AudioSource>();
             src.spatialBlend = 1f;
@@ -98,6 +108,7 @@ namespace Example
             ZSFX z = go.AddComponent<ZSFX>();
             z.m_playOnAwake = false;
             z.m_audioClips = new[] { clip ?? Noise(name, loop) };
+            go.SetActive(true);
             if (play) z.Play();
             return z;
         }

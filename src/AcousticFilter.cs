@@ -93,6 +93,7 @@ namespace ElmeLix
         internal Interaction.Touch Touch;
         internal bool MadeByYou;
         internal Transform Player;
+        internal bool OwnStep;   // started as the local player's own footstep, so never muffled later either
         internal bool ConvertedPlayer;
         internal bool OldPlayerBypass;
         internal bool SavedAmbientPan;

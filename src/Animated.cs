@@ -9,12 +9,12 @@ namespace ElmeLix
     static class Animated
     {
         /// <summary>
-        /// Returning false skips the game's Effect. When the plugin is disabled or an argument is
-        /// missing, the game's code runs.
+        /// Returning false skips the game's Effect. When the plugin or placement is off or an
+        /// argument is missing, the game's code runs.
         /// </summary>
         static bool Prefix(AnimationEffect __instance, AnimationEvent e)
         {
-            if(!Plugin.Enabled.Value || __instance == null || e == null) return true;
+            if(!Plugin.Enabled.Value || !Plugin.Placement.Value || __instance == null || e == null) return true;
             var prefab = e.objectReferenceParameter as GameObject;
             // With no prefab nothing is spawned, and the original is skipped too.
             if(prefab == null) return false;

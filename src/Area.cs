@@ -85,7 +85,7 @@ namespace ElmeLix
             Shape s;
             // Weapons use their own mesh-bounds cache; an invalid shape leaves the area at zero.
             if (!(f.WeaponSource ? WeaponCached(owner, out s) : Cached(owner, out s))) return;
-            if (!f.WeaponSource) Voice(sound, owner);
+            if (!f.WeaponSource && Plugin.Placement.Value) Voice(sound, owner);
             Vector3 sc = owner.lossyScale;
             // ShapeHalf keeps the unscaled local half; only the radius uses scale. Example: half
             // (0.5, 1, 2) with scale (2, 1, -1) gives (1, 1, 2), so the radius is 2 either way.

@@ -72,7 +72,8 @@ namespace ElmeLix
         {
             // A global change invalidates all shared edges, since any wall may have moved.
             if (everywhere) SharedEdges.Clear();
-            if (!Plugin.Enabled.Value || !Plugin.Occlusion.Value) return;
+            // With muffling off, Enqueue clears the sounds instead of measuring them.
+            if (!Plugin.Enabled.Value) return;
             Vector3 listener = Hearing.At;
             foreach (AcousticFilter f in AcousticFilter.Live)
             {
@@ -706,6 +707,8 @@ namespace ElmeLix
                     SpectralPaths.Decode(edgePower, edgeHigh, out bestGain, out bestCut);
                     bestPoint = edgeSum / edgePower; bestKind = 2; bestEdgeClear = edgesClear;
                 }
+                // At strength 0 the walls let everything through, so no way round them is added.
+                if (AcousticMath.OcclusionStrength <= 0f) { bestGain = 0f; bestKind = 0; }
                 float gain = directGain, gainCut = cut;
                 if (oc && !blocked && Corners.Illuminated(f.Records, r.Listener, r.To, out float illGain, out float illCut))
                     SpectralPaths.Cascade(gain, gainCut, illGain, illCut, out gain, out gainCut);

@@ -57,7 +57,7 @@ internal static class Follow
             s_playingChest = null;
             if (!Plugin.Enabled.Value) return;
 
-            TerrainAudio.Place(__instance, ref basePos);
+            if (Plugin.Placement.Value) TerrainAudio.Place(__instance, ref basePos);
 
             // Keyed off the effect list rather than the parent, because not every container opens from effects.
             Container? chest = Owner != null ? Owner.GetComponent<Container>() : null;
@@ -72,7 +72,7 @@ internal static class Follow
             s_playingChest = chest;
             // The lid and the sound are the same object, so the geometry has to be known in the configuration
             // the listener will hear: from the top.
-            if (Area.TopOf(chest.transform, out Vector3 top)) basePos = top;
+            if (Plugin.Placement.Value && Area.TopOf(chest.transform, out Vector3 top)) basePos = top;
         }
 
         private static void Finalizer(Container? __state)
@@ -180,7 +180,7 @@ internal static class Follow
             }
 
             // A container's own sounds are moved to its top and measured against the container.
-            if (owner != null && baseParent == null && owner.GetComponent<Container>() != null
+            if (Plugin.Placement.Value && owner != null && baseParent == null && owner.GetComponent<Container>() != null
                 && Area.TopOf(owner, out Vector3 top))
             {
                 foreach (GameObject v in __result)
@@ -211,8 +211,8 @@ internal static class Follow
                 Transform? d = corpse != null ? corpse
                     : owner != null ? owner
                     : v.GetComponent<AcousticFilter>()?.Player;
-                // Sounds whose owner never moves are not tracked.
-                if (d == null || !Moves(d)) continue;
+                // Sounds whose owner never moves are not tracked, nor any with placement off.
+                if (!Plugin.Placement.Value || d == null || !Moves(d)) continue;
                 // A ParentConstraint already moves it, and Tracked keeps one entry per sound.
                 if (v.GetComponent<ParentConstraint>() != null || Tracked(v.transform)) continue;
                 // Example: an owner at (10,0,0) with no rotation and a sound at (10,2,0) give an
@@ -236,7 +236,7 @@ internal static class Follow
             if (s_falling.Count == 0) return;
             // Fragments from an earlier frame belong to a different destruction, so they are
             // dropped rather than moved onto this log.
-            if (s_fallFrame != Time.frameCount || !Plugin.Enabled.Value || __instance == null)
+            if (s_fallFrame != Time.frameCount || !Plugin.Enabled.Value || !Plugin.Placement.Value || __instance == null)
             {
                 s_falling.Clear();
 

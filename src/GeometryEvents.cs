@@ -175,14 +175,17 @@ internal static class GeometryEvents
     private static class SceneryDestroyed
     {
         // Prefixed rather than postfixed, because DestroyNow despawns its own object and a check of its position
-        // afterwards finds nothing there.
+        // afterwards finds nothing there. Its collider stays until the end of the frame, so the change is announced
+        // once the object is gone (or two frames on, if it stays): rays cast now would still hit it.
         private static void Prefix(Destructible __instance)
         {
             if (__instance == null) return;
             Area.Invalidate(__instance.transform);
-            Changed(__instance.transform.position, false);
+            Gone.Add((__instance.gameObject, __instance.transform.position, Time.frameCount));
         }
     }
+
+    private static readonly List<(GameObject Object, Vector3 At, int Frame)> Gone = new(4);
 
     [HarmonyPatch(typeof(Door), nameof(Door.SetState))]
     private static class DoorChanged
@@ -246,6 +249,8 @@ internal static class GeometryEvents
     internal static void Step(float now)
     {
         if (Swings.Count > 0) StepSwings(now);
+        for (int i = Gone.Count - 1; i >= 0; i--)
+            if (Gone[i].Object == null || Gone[i].Frame + 1 < Time.frameCount) { Changed(Gone[i].At, false); Gone.RemoveAt(i); }
         if (!s_held || now < s_nextCheck) return;
         s_nextCheck = now + Recheck;
 

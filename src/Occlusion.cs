@@ -252,6 +252,7 @@ namespace ElmeLix
             {
                 // Measured once, at the start.
                 claim.StartedAt = Time.time;
+                claim.OwnStep = s_myStep;
                 claim.LastOcc = occ;
                 // Coverage is 1 when anything at all was recorded in the way and 0 otherwise,
                 // unless a measured coverage came with the resume. The path label follows from it.
@@ -729,6 +730,10 @@ namespace ElmeLix
         // sounds re-measured if anything about them changed.
         internal static void Recheck(Vector3 listener)
         {
+            // A changed muffling setting (strength, or muffling off) re-measures every playing sound, as a
+            // change of the whole world would; with muffling off, that clears them.
+            float strength = AcousticMath.OcclusionStrength;
+            if (strength != s_strength) { s_strength = strength; WorldChanged(listener, true, false); }
             bool occlusion = Plugin.Occlusion.Value;
             bool hrtf = Plugin.Hrtf.Value;
             float now = Time.time;
@@ -763,6 +768,7 @@ namespace ElmeLix
         }
 
         internal static int WorldGen;
+        private static float s_strength = 1f;   // the muffling strength sounds were last measured with
         internal static int DoorGen;
         private const int Kept = 64;             // how many recent changes the ledger holds
         static readonly Vector3[] ChangeAt = new Vector3[Kept];
@@ -874,7 +880,7 @@ namespace ElmeLix
             var me = lp.transform;
             // See MyStep below.
             if (s_myStep) return true;
-            if (f != null && f.Player == me) return true;
+            if (f != null && (f.Player == me || f.OwnStep)) return true;
             return sound != null && sound.IsChildOf(me);
         }
 

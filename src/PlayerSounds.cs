@@ -16,23 +16,22 @@ namespace ElmeLix
         internal static void RestoreAll()
         {
             foreach (AcousticFilter f in AcousticFilter.Live)
+                if (f != null && f.ConvertedPlayer) Restore(f);
+        }
+
+        private static void Restore(AcousticFilter f)
+        {
+            // The saved values go back even when the filter's owner changed the source since.
+            AudioSource src = f.Source;
+            if (src != null)
             {
-                if (f != null && f.ConvertedPlayer)
-                {
-                    // The saved values go back even when the filter's owner changed the source
-                    // since.
-                    AudioSource src = f.Source;
-                    if (src != null)
-                    {
-                        src.spatialBlend = f.OldPlayerBlend;
-                        src.bypassReverbZones = f.OldPlayerBypass;
-                        src.minDistance = f.OldPlayerMin;
-                        src.maxDistance = f.OldPlayerMax;
-                    }
-                    f.ConvertedPlayer = false;
-                    f.Player = null;
-                }
+                src.spatialBlend = f.OldPlayerBlend;
+                src.bypassReverbZones = f.OldPlayerBypass;
+                src.minDistance = f.OldPlayerMin;
+                src.maxDistance = f.OldPlayerMax;
             }
+            f.ConvertedPlayer = false;
+            f.Player = null;
         }
 
         // True when this instance belongs to a player and has been made positional;
@@ -137,9 +136,11 @@ namespace ElmeLix
                         continue;
                     AcousticFilter f = z.GetComponent<AcousticFilter>();
                     if (f == null) f = z.gameObject.AddComponent<AcousticFilter>();
-                    // Marked as a cue, so Place leaves it as the game plays it.
+                    // Marked as a cue, so Place leaves it as the game plays it. A cue that played
+                    // on awake was made positional before it was marked: that is undone.
                     f.Cue = true;
                     f.Active = false;
+                    if (f.ConvertedPlayer) Restore(f);
                 }
             }
         }

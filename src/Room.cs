@@ -1006,8 +1006,10 @@ namespace ElmeLix
                 // 0.0324 is 0.18 squared. Moves under 18 cm skip the cast unless something has
                 // marked the room dirty: Invalidate, a new listener or an environment change.
                 Vector3 at = Hearing.At;
-                // Standing still in an unchanged room needs no new cast.
-                if (s_haveCast && !s_roomDirty && (at - s_lastCastPosition).sqrMagnitude < 0.0324f)
+                // Standing still in an unchanged room needs no new cast, unless the debug log is
+                // due: Measure writes it, so it would otherwise wait for a move or the rescan.
+                if (s_haveCast && !s_roomDirty && (at - s_lastCastPosition).sqrMagnitude < 0.0324f
+                        && !(Plugin.DebugLog.Value && now >= s_nextLog))
                 {
                     RoomStats.Skipped++;
                     return;

@@ -53,7 +53,7 @@ namespace ElmeLix
             }
         }
 
-        // While active, its Near() gives the chest's top.
+        // While active, with placement on, its Near() gives the chest's top.
         [HarmonyPatch]
         private static class Near
         {
@@ -63,7 +63,7 @@ namespace ElmeLix
 
             private static void Postfix(Vector3 source, ref Vector3 __result)
             {
-                if (s_active)
+                if (s_active && Plugin.Placement.Value)
                     __result = s_chest != null && Area.TopOf(s_chest.transform, out Vector3 top) ? top : source;
             }
         }

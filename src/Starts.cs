@@ -15,8 +15,7 @@ namespace ElmeLix
     {
         /// <summary>
         /// Each raycast command owns this many hit slots in s_hits, so the hit buffer is always
-        /// sized as commands times 16. The same value also sets how often world loops are
-        /// re-allowed.
+        /// sized as commands times 16.
         /// </summary>
         private const int MaxHits = 16;
 
@@ -426,8 +425,8 @@ namespace ElmeLix
         {
             private static void Postfix(List<ZSFX> ___m_loopingSfx)
             {
-                // Runs only every 16th frame.
-                if (!Plugin.Enabled.Value || Time.frameCount % MaxHits != 0 || ___m_loopingSfx == null) return;
+                // Runs after every cull: a loop culled and not re-allowed at once stays muted.
+                if (!Plugin.Enabled.Value || ___m_loopingSfx == null) return;
                 foreach (ZSFX z in ___m_loopingSfx) AllowWorldLoop(z);
             }
         }

@@ -47,8 +47,8 @@ internal static class VoiceChat
     }
 
     // The stream's own muffle request is overridden to full cutoff and full
-    // volume while the mod is enabled, so its distance curve never drives a
-    // lowpass on top of this mod's. An underground room and a body of water
+    // volume while the mod and its voice chat setting are on, so its distance
+    // curve never drives a lowpass on top of this mod's. An underground room and a body of water
     // are still applied to every stream through AcousticFilter.
     [HarmonyPatch]
     static class NoMuffle
@@ -65,7 +65,7 @@ internal static class VoiceChat
         /// </summary>
         static void Prefix(ref float targetCutoff, ref float targetVolume)
         {
-            if (!Plugin.Enabled.Value) return;
+            if (!Plugin.Enabled.Value || !Plugin.VoiceChatOn.Value) return;
             // 22000 Hz and volume 1 are the same unfiltered values the global filter uses.
             targetCutoff = 22000f;
             targetVolume = 1f;

@@ -1,4 +1,4 @@
-// Each test is one start of the plug-in on a fresh scene: the engine's objects and time are reset,
+// Each test is one start of the plug-in on a fresh scene: the engine's objects are reset (its clock runs on),
 // the settings live in a .cfg file of the test's own, and the plug-in is loaded as BepInEx loads it.
 // Disposing unloads it (OnDestroy restores and unpatches), as quitting the game would.
 using System;

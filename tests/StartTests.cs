@@ -28,7 +28,8 @@ namespace ElmeLix.Tests
             Assert.Equal("", string.Join(", ", PatchMethods().Except(Applied()).Select(m => m.DeclaringType.FullName + "." + m.Name)));
 
             // A value changed in the file is read back at the next start.
-            Dispose();
+            UnityEngine.Object.Destroy(Plugin.gameObject);
+            Host.Frame();
             Assert.Empty(Applied());
             File.WriteAllText(Config, cfg.Replace("Reverb strength = 1", "Reverb strength = 0.5").Replace("Doppler = true", "Doppler = false"));
             Plugin = Example.Scene.Load();

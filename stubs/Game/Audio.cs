@@ -195,14 +195,21 @@ public class AudioMan : MonoBehaviour
         m_windLoopSource.volume = EnvMan.instance != null ? Mathf.Clamp01(EnvMan.instance.GetWindIntensity()) : 0f;
     }
 
-    // The ocean loop is heard where the water under the listener is deeper than the threshold.
+    // The ocean loop is heard where the water in the listener's zone or a zone beside it (at the zone's
+    // centre) is deeper than the threshold, so on a shore too.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateOceanAmbiance(float dt)
     {
         AudioListener listener = GetActiveAudioListener();
         ZoneSystem zs = ZoneSystem.instance;
-        bool ocean = listener != null && zs != null
-            && zs.m_waterLevel - zs.GetGroundHeight(listener.transform.position) > m_oceanDepthTreshold;
+        bool ocean = false;
+        if (listener != null && zs != null)
+        {
+            Vector2s at = ZoneSystem.GetZone(listener.transform.position);
+            for (int x = -1; x <= 1; x++)
+                for (int z = -1; z <= 1; z++)
+                    ocean |= zs.m_waterLevel - zs.GetGroundHeight(ZoneSystem.GetZonePos(new Vector2s(at.x + x, at.y + z))) > m_oceanDepthTreshold;
+        }
         m_oceanAmbientSource.volume = Mathf.MoveTowards(m_oceanAmbientSource.volume, ocean ? 1f : 0f,
             dt / Mathf.Max(0.01f, m_ambientFadeTime));
     }

@@ -162,6 +162,7 @@ public class Player : Humanoid
     public static List<Player> GetAllPlayers() => s_players;
     public override GameObject GetHoverObject() => m_hovering;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public bool IsTeleporting() => m_teleporting;
 
     // What the camera looks at within interact reach.

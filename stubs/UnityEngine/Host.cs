@@ -4,7 +4,7 @@
 //     on components that are enabled and active and have not started), then every Update, then every LateUpdate
 //     (components in creation order), then the deferred Object.Destroy calls (including ones those make).
 //   Host.Reset(): destroys every live object at once (OnDisable/OnDestroy run), drops pending destroys, sets
-//     Time back to 0, the scenes back to the single active "main", reseeds Random with 0 and clears Exceptions.
+//     deltaTime to 0 (time and frameCount run on, as in one run of the engine), the scenes back to the single active "main", reseeds Random with 0 and clears Exceptions.
 //     Instance ids keep counting up, so none is reused.
 //   Host.Asset(GameObject) makes a root GameObject a prefab (no scene); Host.HumanBone gives an Animator a bone.
 //   Host.Exceptions: exceptions thrown by lifecycle methods (also logged), oldest first.
@@ -43,7 +43,7 @@ namespace UnityEngine
 				if (o is GameObject g && g.transform.m_parent == null) DestroyNow(g);
 			foreach (Object o in new List<Object>(s_objects.Values)) DestroyNow(o);
 			s_doomed.Clear();
-			Time.s_frame = 0; Time.s_time = Time.s_delta = 0f; Time.s_unscaled = 0;
+			Time.s_delta = 0f; // the clock runs on, as in one run of the engine: time never goes back
 			SceneManager.s_names.RemoveRange(2, SceneManager.s_names.Count - 2);
 			SceneManager.s_active = new Scene { handle = 1 };
 			Random.InitState(0);
