@@ -87,7 +87,7 @@ namespace ElmeLix.Tests
             s.maxDistance = 8f;                                     // the game's curve: silent past 8 m
             Assert.Equal(0f, Rolloff(s, 10f));
             fire.Play();
-            Scene.Run(40, fire);
+            Scene.Run(60, fire);                                   // a recheck (0.5 s) marks it a fire, then a direction step (0.25 s)
             // 6 dB less per doubling from the game's full-volume distance (1 m): -20 dB at 10 m.
             Assert.Equal((AudioRolloffMode.Logarithmic, 1f), (s.rolloffMode, s.minDistance));
             Assert.Equal(0.5f, Rolloff(s, 20f) / Rolloff(s, 10f), 3);
@@ -169,9 +169,9 @@ namespace ElmeLix.Tests
             ZSFX z = Scene.Sound("cart", Ahead(40f), loop: true);
             Scene.Run(10);
             Move(z, 20f);
-            Assert.Equal(350f / 330f, Src(z).pitch, 3);
+            Assert.Equal(350f / 330f, Src(z).pitch, 0.001f);
             Move(z, -20f);
-            Assert.Equal(350f / 370f, Src(z).pitch, 3);
+            Assert.Equal(350f / 370f, Src(z).pitch, 0.001f);
         }
 
         [Fact]
@@ -204,7 +204,7 @@ namespace ElmeLix.Tests
             place.AddComponent<Location>();                         // the game's location: its sources get a filter
             Scene.Run(40);
             Move(go.transform, 20f);
-            Assert.Equal(0.9f * 350f / 330f, s.pitch, 3);
+            Assert.Equal(0.9f * 350f / 330f, s.pitch, 0.001f);
             Plugin.DopplerOn.Value = false;
             Scene.Run(20);
             Assert.Equal(0.9f, s.pitch, 4);
