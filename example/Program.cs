@@ -20,10 +20,14 @@ foreach (ZSFX z in new[] { inside, outside })
     AcousticFilter f = z.GetComponent<AcousticFilter>();
     float[] rms = Rms(src);
     Console.WriteLine(z.name + ": " + (f == null ? "no filter" : "gain " + f.TargetGain.ToString("F3") + ", cutoff " + f.TargetCutoff.ToString("F0")
-        + " Hz, distance gain " + f.DistanceGain.ToString("F3") + ", path " + f.AcousticPath) + ", rms L " + rms[0].ToString("F4") + " R " + rms[1].ToString("F4"));
+        + " Hz, distance gain " + f.DistanceGain.ToString("F3") + ", path " + f.AcousticPath + ", direction " + Direction(f)) + ", rms L " + rms[0].ToString("F4") + " R " + rms[1].ToString("F4"));
 }
 AudioReverbZone zone = Array.Find(UnityEngine.Object.FindObjectsByType<AudioReverbZone>(FindObjectsInactive.Include, FindObjectsSortMode.None), r => r.name == "ElmeLixZone");
 Console.WriteLine(zone == null ? "no reverb zone" : "reverb zone: room " + zone.room + " mB, decay " + zone.decayTime.ToString("F2") + " s, roomHF " + zone.roomHF + " mB");
 UnityEngine.Object.Destroy(plugin.gameObject);
 Host.Frame();
 foreach (Exception e in Host.Exceptions) Console.WriteLine("exception: " + e);
+
+// The direction the plug-in set for the ear render (its private m_dx, m_dy, m_dz), in the listener's frame.
+static string Direction(AcousticFilter f) => "(" + string.Join(", ", Array.ConvertAll(new[] { "m_dx", "m_dy", "m_dz" },
+    n => ((float)typeof(AcousticFilter).GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)).ToString("F2"))) + ")";

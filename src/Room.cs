@@ -7,7 +7,6 @@ using Unity.Jobs;
 using UnityEngine;
 using ElmeLix;
 
-
 namespace ElmeLix
 {
     internal static class Room
