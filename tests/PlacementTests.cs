@@ -177,6 +177,50 @@ namespace ElmeLix.Tests
         }
 
         [Fact]
+        public void AnAttacksSwingComesFromTheShownWeaponAndItsStartFromTheHand()
+        {
+            var vis = me.gameObject.AddComponent<VisEquipment>();
+            vis.m_rightHand = Child(me.transform, "hand_r", new Vector3(0.4f, 1.1f, 0.2f));
+            var sword = new GameObject("sword");
+            sword.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
+            ItemDrop.ItemData item = sword.AddComponent<ItemDrop>().m_itemData;
+            item.m_dropPrefab = Host.Asset(sword);
+            item.m_shared.m_triggerEffect = Fx("sfx_sword_swing");
+            me.EquipItem(item, false);
+            // The game's state while the swing runs: the humanoid's current attack, made with this weapon.
+            var attack = new Attack { m_startEffect = Fx("sfx_sword_start") };
+            AccessTools.Field(typeof(Attack), "m_weapon").SetValue(attack, item);
+            AccessTools.Field(typeof(Humanoid), "m_currentAttack").SetValue(me, attack);
+            attack.m_startEffect.Create(me.transform.position, me.transform.rotation, me.transform);
+            item.m_shared.m_triggerEffect.Create(me.transform.position, me.transform.rotation);
+            Assert.Same(vis.m_rightHand, Made("sfx_sword_start").transform.parent);
+            Transform shown = vis.m_rightHand.GetChild(0);
+            AcousticFilter f = F(Made("sfx_sword_swing"));
+            Assert.Same(shown, f.transform.parent);
+            Close(new Vector3(0.4f, 1.6f, -2.8f), At("sfx_sword_swing"));
+            Assert.True(f.WeaponSource);
+            Assert.Same(shown, f.ShapeRoot);
+        }
+
+        [Fact]
+        public void AStationsSoundComesFromThePartThatWasUsed()
+        {
+            Smelter smelter = Block("smelter", new Vector3(6f, 0f, 0f), new Vector3(1.5f, 2f, 1.5f)).AddComponent<Smelter>();
+            smelter.m_addOreSwitch = Box("ore_slot", new Vector3(0f, 1.8f, 0.7f), new Vector3(0.4f, 0.2f, 0.4f), Pieces, smelter.transform).AddComponent<Switch>();
+            smelter.m_oreAddedEffects = Fx("sfx_ore_added");
+            Fermenter vat = Block("fermenter", new Vector3(-6f, 0f, 0f), new Vector3(1f, 1f, 1f)).AddComponent<Fermenter>();
+            vat.m_outputPoint = Child(vat.transform, "tap", new Vector3(0f, 0.3f, 0.6f));
+            vat.m_tapEffects = Fx("sfx_tap");
+            Host.Frame();
+            // The game plays them at the station: the smelter's loose, the fermenter's under it.
+            smelter.m_oreAddedEffects.Create(smelter.transform.position, Quaternion.identity);
+            vat.m_tapEffects.Create(vat.transform.position, Quaternion.identity, vat.transform);
+            Close(new Vector3(6f, 1.8f, 0.7f), At("sfx_ore_added"));
+            Assert.Same(smelter.transform, F(Made("sfx_ore_added")).ShapeRoot);
+            Close(new Vector3(-6f, 0.3f, 0.6f), At("sfx_tap"));
+        }
+
+        [Fact]
         public void ASoundYouCauseIsMarkedYoursWithWhereYouTouched()
         {
             GameObject wall = Piece(new GameObject("hut"), new Vector3(0f, 1.5f, 0f), new Vector3(2f, 3f, 0.2f), WearNTear.MaterialType.Stone);
@@ -185,6 +229,22 @@ namespace ElmeLix.Tests
             Assert.True(me.RemovePiece());
             AcousticFilter f = F(Made("sfx_wall_break"));
             Assert.True(f.MadeByYou);
+            Assert.True(f.Touch.Now(out Vector3 touched));
+            Close(new Vector3(0f, 1.6f, -0.1f), touched);
+        }
+
+        [Fact]
+        public void ARepairsSoundIsMarkedYoursWithWhereYouTouchedThePiece()
+        {
+            GameObject wall = Piece(new GameObject("hut"), new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 0.2f), WearNTear.MaterialType.Wood);
+            wall.GetComponent<Piece>().m_placeEffect = Fx("sfx_repair");
+            // Damaged, as a hit leaves it.
+            AccessTools.Field(typeof(WearNTear), "m_healthPercentage").SetValue(wall.GetComponent<WearNTear>(), 0.5f);
+            Host.Frame();
+            me.Repair(wall.GetComponent<Piece>());
+            AcousticFilter f = F(Made("sfx_repair"));
+            Assert.True(f.MadeByYou);
+            Assert.Same(wall.transform, f.Touch.On);
             Assert.True(f.Touch.Now(out Vector3 touched));
             Close(new Vector3(0f, 1.6f, -0.1f), touched);
         }
