@@ -50,11 +50,10 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0];
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase

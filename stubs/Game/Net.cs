@@ -14,13 +14,11 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 }
 
 public static class ZDOExtraData
 {
-    public enum ConnectionType { None, Portal }
+    public enum ConnectionType { Portal }
 }
 
 // A networked object's shared record: where it is, what prefab it is, what it is connected to.

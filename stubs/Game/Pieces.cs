@@ -7,20 +7,18 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts }
+    public enum PieceCategory { Misc, BuildingWorkbench, BuildingStonecutter, Feasts }
     public enum ComfortGroup { None, Bed, Banner, Carpet }
-
-    private static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public PieceCategory m_category;
     public ComfortGroup m_comfortGroup;
     public EffectList m_placeEffect = new EffectList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() => s_allPieces.Add(this);
+    public void Awake() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDestroy() => s_allPieces.Remove(this);
+    public void OnDestroy() { }
 }
 
 public class WearNTear : MonoBehaviour

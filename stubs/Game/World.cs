@@ -13,14 +13,12 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2s v && Equals(v);
     public override int GetHashCode() => x * 65537 ^ y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
 }
 
 // The world in square zones of 64 m, centred on multiples of 64; a zone counts as loaded once terrain covers it.
 public class ZoneSystem : MonoBehaviour
 {
-    public enum SpawnMode { Full, Client, Ghost }
+    public enum SpawnMode { Full }
 
     private const float ZoneSize = 64f;
 
@@ -45,7 +43,7 @@ public class ZoneSystem : MonoBehaviour
 // transform) and paint colours, m_scale metres apart, in one biome.
 public class Heightmap : MonoBehaviour
 {
-    public enum Biome { None, Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth, Ocean }
+    public enum Biome { Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth, Ocean }
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
 
@@ -177,7 +175,7 @@ public class TerrainOp : MonoBehaviour
     }
 }
 
-public enum LiquidType { Water, Tar, All }
+public enum LiquidType { Tar, All }
 
 public class Floating : MonoBehaviour
 {
@@ -188,11 +186,8 @@ public class Floating : MonoBehaviour
 
 public class Location : MonoBehaviour
 {
-    private static readonly List<Location> s_allLocations = new List<Location>();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() => s_allLocations.Add(this);
-    private void OnDestroy() => s_allLocations.Remove(this);
+    private void Awake() { }
 }
 
 public class Room : MonoBehaviour { }
@@ -225,13 +220,11 @@ public class TreeBase : MonoBehaviour
 // A felled trunk.
 public class TreeLog : MonoBehaviour
 {
-    private Rigidbody m_body;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() => m_body = GetComponent<Rigidbody>();
+    public void Awake() { }
 }
 
-public enum DestructibleType { Default, Tree, Character }
+public enum DestructibleType { Tree = 1 }
 
 public class Destructible : MonoBehaviour
 {

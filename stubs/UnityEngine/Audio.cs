@@ -2,7 +2,7 @@
 // them; nothing reaches a sound device. The host renders a source on demand with Host.Render:
 //   Host.Render(AudioSource src, int frames, int channels = 2) -> float[frames * channels], interleaved.
 // The chain, as the engine's mixer feeds a source's filters:
-//   1. A source that is not playing (stopped, paused, finished, or null) gives silence, and no filter runs.
+//   1. A source that is not playing (stopped, finished, or null) gives silence, and no filter runs.
 //   2. Frame f stands at dspTime t0 + f / AudioSettings.outputSampleRate, t0 = the later of AudioSettings.dspTime
 //      and where this source's last render ended. Frames before the start time (dspTime at Play, plus the
 //      PlayDelayed delay, or the PlayScheduled time) stay silent and do not move the play position.
@@ -26,22 +26,22 @@ using UnityEngine.Audio;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
-    public enum AudioReverbPreset { Off = 0, Generic = 1, User = 27 }
+    public enum AudioSourceCurveType { CustomRolloff }
+    public enum AudioSpeakerMode { Stereo = 2 }
+    public enum AudioDataLoadState { Loaded }
+    public enum AudioClipLoadType { DecompressOnLoad, Streaming }
+    public enum AudioReverbPreset { Generic = 1, User = 27 }
 
     public struct AudioConfiguration
     {
         public AudioSpeakerMode speakerMode;
-        public int dspBufferSize, sampleRate, numRealVoices, numVirtualVoices;
+        public int sampleRate, numRealVoices, numVirtualVoices;
     }
 
     public static class AudioSettings
     {
         private static AudioConfiguration s_config = new AudioConfiguration
-        { speakerMode = AudioSpeakerMode.Stereo, dspBufferSize = 1024, sampleRate = 48000, numRealVoices = 32, numVirtualVoices = 512 };
+        { speakerMode = AudioSpeakerMode.Stereo, sampleRate = 48000, numRealVoices = 32, numVirtualVoices = 512 };
         // The setters belong to the host (tests), standing in for the output device.
         public static int outputSampleRate { get => s_config.sampleRate; set => s_config.sampleRate = value; }
         public static AudioSpeakerMode speakerMode { get => s_config.speakerMode; set => s_config.speakerMode = value; }
@@ -95,8 +95,8 @@ namespace UnityEngine
     {
         private AudioClip m_clip;
         [NonSerialized] private double m_pos, m_start, m_cursor;   // play state: not copied by Instantiate
-        [NonSerialized] private bool m_playing, m_paused;
-        private readonly AnimationCurve[] m_curves = new AnimationCurve[4];
+        [NonSerialized] private bool m_playing;
+        private readonly AnimationCurve[] m_curves = new AnimationCurve[1];
 
         public AudioClip clip
         {
@@ -120,13 +120,8 @@ namespace UnityEngine
         public bool bypassReverbZones { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isVirtual => false;
-        public bool isPlaying => m_playing && !m_paused;
+        public bool isPlaying => m_playing;
 
-        public float time
-        {
-            get => m_clip != null ? (float)(m_pos / m_clip.frequency) : 0f;
-            set { if (m_clip != null) m_pos = Math.Max(0.0, Math.Min((double)value * m_clip.frequency, m_clip.samples - 1)); }
-        }
         public int timeSamples
         {
             get => (int)m_pos;
@@ -142,11 +137,9 @@ namespace UnityEngine
         public void PlayScheduled(double time)
         {
             if (isPlaying) m_pos = 0;
-            m_playing = true; m_paused = false; m_start = time; m_cursor = AudioSettings.dspTime;
+            m_playing = true; m_start = time; m_cursor = AudioSettings.dspTime;
         }
-        public void Stop() { m_playing = m_paused = false; m_pos = 0; }
-        public void Pause() { if (m_playing) m_paused = true; }
-        public void UnPause() => m_paused = false;
+        public void Stop() { m_playing = false; m_pos = 0; }
 
         // The engine starts a playOnAwake source when it becomes enabled, and stops a source that is disabled.
         private void OnEnable() { if (playOnAwake && m_clip != null) Play(); }
@@ -240,37 +233,17 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
     }
 
-    // Cubic Hermite between keys (tangents are slopes per unit time); clamped outside the first and last key.
+    // Keys sorted by time (tangents are slopes per unit time); nothing here evaluates the curve (no rolloff is modelled).
     public class AnimationCurve
     {
-        private Keyframe[] m_keys;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public Keyframe[] keys
+        private readonly Keyframe[] m_keys;
+        public AnimationCurve(params Keyframe[] keys)
         {
-            get => (Keyframe[])m_keys.Clone();
-            set { m_keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone(); Array.Sort(m_keys, (a, b) => a.time.CompareTo(b.time)); }
-        }
-        public int length => m_keys.Length;
-
-        public float Evaluate(float time)
-        {
-            int n = m_keys.Length;
-            if (n == 0) return 0f;
-            if (time <= m_keys[0].time) return m_keys[0].value;
-            if (time >= m_keys[n - 1].time) return m_keys[n - 1].value;
-            int i = 0;
-            while (time >= m_keys[i + 1].time) i++;
-            Keyframe a = m_keys[i], b = m_keys[i + 1];
-            float dt = b.time - a.time;
-            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
-            float s = (time - a.time) / dt, s2 = s * s, s3 = s2 * s;
-            return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * dt * a.outTangent
-                + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * dt * b.inTangent;
+            m_keys = keys == null ? new Keyframe[0] : (Keyframe[])keys.Clone();
+            Array.Sort(m_keys, (a, b) => a.time.CompareTo(b.time));
         }
 
         // Makes the key's in and out tangents equal: the mean of the slopes to its neighbours (weight, which

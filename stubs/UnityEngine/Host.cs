@@ -6,7 +6,7 @@
 //   Host.Reset(): destroys every live object at once (OnDisable/OnDestroy run), drops pending destroys, sets
 //     deltaTime to 0 (time and frameCount run on, as in one run of the engine), the scenes back to the single active "main", reseeds Random with 0 and clears Exceptions.
 //     Instance ids keep counting up, so none is reused.
-//   Host.Asset(GameObject) makes a root GameObject a prefab (no scene); Host.HumanBone gives an Animator a bone.
+//   Host.Asset(GameObject) makes a root GameObject a prefab (no scene).
 //   Host.Exceptions: exceptions thrown by lifecycle methods (also logged), oldest first.
 using System;
 using System.Collections.Generic;
@@ -58,9 +58,6 @@ namespace UnityEngine
 			Sync(root);
 			return root;
 		}
-
-		public static void HumanBone(Animator animator, HumanBodyBones bone, Transform t)
-			=> (animator.m_bones ??= new Dictionary<HumanBodyBones, Transform>())[bone] = t;
 
 		static void FlushDestroys()
 		{

@@ -9,8 +9,8 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-	public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
-	public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+	public enum Allocator { Persistent }
+	public enum NativeArrayOptions { ClearMemory }
 
 	public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
 	{
@@ -20,7 +20,6 @@ namespace Unity.Collections
 		NativeArray(Store s, int offset, int length) { m_store = s; m_offset = offset; m_length = length; }
 		public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
 			: this(new Store { data = new T[length] }, 0, length) { if (length < 0) throw new ArgumentOutOfRangeException(nameof(length)); }
-		public NativeArray(T[] array, Allocator allocator) : this(new Store { data = (T[])array.Clone() }, 0, array.Length) { }
 		public int Length => m_length;
 		public bool IsCreated => m_store != null && !m_store.disposed;
 		void Created() { if (!IsCreated) throw new ObjectDisposedException("NativeArray", "The NativeArray has been deallocated or was never created."); }
@@ -45,9 +44,6 @@ namespace Unity.Collections
 			if (start < 0 || length < 0 || start + length > m_length) throw new ArgumentOutOfRangeException(nameof(start));
 			return new NativeArray<T>(m_store, m_offset + start, length);
 		}
-		public T[] ToArray() { var a = new T[m_length]; CopyTo(a); return a; }
-		public void CopyTo(T[] array) { Created(); Array.Copy(m_store.data, m_offset, array, 0, m_length); }
-		public void CopyFrom(T[] array) { if (array.Length != m_length) throw new ArgumentException("Length mismatch"); Created(); Array.Copy(array, 0, m_store.data, m_offset, m_length); }
 		public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length)
 		{
 			if (length < 0 || length > src.m_length || length > dst.m_length) throw new ArgumentOutOfRangeException(nameof(length));
@@ -76,7 +72,6 @@ namespace UnityEngine.Jobs
 	{
 		List<Transform> m_list;
 		public TransformAccessArray(int capacity, int desiredJobCount = -1) => m_list = new List<Transform>(capacity);
-		public TransformAccessArray(Transform[] transforms, int desiredJobCount = -1) => m_list = new List<Transform>(transforms);
 		public bool isCreated => m_list != null;
 		public int length => m_list.Count;
 		public Transform this[int index] { get => m_list[index]; set => m_list[index] = value; }
@@ -92,7 +87,6 @@ namespace UnityEngine.Jobs
 		internal TransformAccess(Transform t) => m_t = t;
 		public bool isValid => m_t != null;
 		public Vector3 position { get => m_t.position; set => m_t.position = value; }
-		public Quaternion rotation { get => m_t.rotation; set => m_t.rotation = value; }
 	}
 
 	public interface IJobParallelForTransform

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's object model (the engine is not on this machine): Object, GameObject, Component,
 // Behaviour, MonoBehaviour, Transform, scenes, Resources, Time, Debug, SystemInfo and the few animation types
 // the plug-in names. Objects live as in the engine:
-// - A destroyed Object compares equal to null (==, !=, implicit bool); (object)x == null still sees the reference.
+// - A destroyed Object compares equal to null (==, !=); (object)x == null still sees the reference.
 // - Object.Destroy is deferred to the end of the current Host.Frame (after LateUpdate), as in Unity; an object
 //   destroyed between frames stays alive until the end of the next Host.Frame.
 // - Lifecycle methods (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy) are found by reflection on
@@ -23,9 +23,9 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+	public enum HideFlags { HideAndDontSave = 61 }
 	public enum FindObjectsInactive { Exclude, Include }
-	public enum FindObjectsSortMode { None, InstanceID }
+	public enum FindObjectsSortMode { None }
 
 	public class Object
 	{
@@ -41,7 +41,6 @@ namespace UnityEngine
 		static bool Dead(Object o) => (object)o == null || o.m_destroyed;
 		public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
 		public static bool operator !=(Object a, Object b) => !(a == b);
-		public static implicit operator bool(Object o) => !Dead(o);
 		public override bool Equals(object o) => ReferenceEquals(this, o) || (o == null && m_destroyed);
 		public override int GetHashCode() => m_id;
 		public override string ToString() => m_destroyed ? "null" : name + " (" + GetType().FullName + ")";
@@ -55,7 +54,6 @@ namespace UnityEngine
 		}
 
 		public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null);
-		public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, null);
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, false, (position, rotation));
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, false, (position, rotation));
@@ -168,7 +166,6 @@ namespace UnityEngine
 		// Live objects in valid scenes (prefabs excluded); components on inactive objects only with Include.
 		public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
 			=> Host.Find<T>(false, findObjectsInactive == FindObjectsInactive.Include).ToArray();
-		public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 	}
 
 	public class GameObject : Object
@@ -178,7 +175,6 @@ namespace UnityEngine
 		internal Scene m_scene; // meaningful on roots; children take their root's
 		public GameObject() : this("New Game Object") { }
 		public GameObject(string name) : this(name, true) { }
-		public GameObject(string name, params Type[] components) : this(name, true) { foreach (Type t in components) AddComponent(t); }
 		internal GameObject(string name, bool inScene)
 		{
 			this.name = name;
@@ -186,10 +182,8 @@ namespace UnityEngine
 			if (inScene) m_scene = SceneManager.s_active;
 		}
 		public Transform transform => (Transform)m_components[0];
-		public GameObject gameObject => this;
 		public int layer { get; set; }
 		public string tag { get; set; } = "Untagged";
-		public bool CompareTag(string t) => tag == t;
 		public Scene scene => transform.root.gameObject.m_scene;
 		public bool activeSelf => m_activeSelf;
 		public bool activeInHierarchy => ActiveChain && scene.IsValid();
@@ -249,16 +243,12 @@ namespace UnityEngine
 		public GameObject gameObject => m_go;
 		public Transform transform => m_go?.transform;
 		public override string name { get => m_go?.name; set { if (m_go != null) m_go.name = value; } }
-		public string tag { get => m_go.tag; set => m_go.tag = value; }
-		public bool CompareTag(string t) => m_go.CompareTag(t);
 		public T GetComponent<T>() => m_go.GetComponent<T>();
-		public Component GetComponent(Type type) => m_go.GetComponent(type);
 		public T[] GetComponents<T>() => m_go.GetComponents<T>();
 		public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
 		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_go.GetComponentsInChildren(includeInactive, results);
 		public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
-		public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_go.GetComponentsInParent<T>(includeInactive);
 	}
 
 	public class Behaviour : Component
@@ -299,7 +289,6 @@ namespace UnityEngine
 		public Vector3 lossyScale => m_parent == null ? m_scale : Vector3.Scale(m_parent.lossyScale, m_scale);
 		public Vector3 forward => rotation * Vector3.forward;
 		public Vector3 right => rotation * Vector3.right;
-		public Vector3 up => rotation * Vector3.up;
 		public Matrix4x4 localToWorldMatrix
 		{
 			get { Matrix4x4 m = Matrix4x4.TRS(m_pos, m_rot, m_scale); return m_parent == null ? m : m_parent.localToWorldMatrix * m; }
@@ -312,7 +301,6 @@ namespace UnityEngine
 		public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
 
 		public Transform parent { get => m_parent; set => SetParent(value, true); }
-		public void SetParent(Transform p) => SetParent(p, true);
 		public void SetParent(Transform p, bool worldPositionStays)
 		{
 			if (m_destroyed || p == m_parent) return;
@@ -338,18 +326,6 @@ namespace UnityEngine
 		public int childCount => m_children.Count;
 		public Transform GetChild(int i) => m_children[i];
 		public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
-		// A direct child by name, or a path of names separated by '/'.
-		public Transform Find(string n)
-		{
-			Transform t = this;
-			foreach (string part in n.Split('/'))
-			{
-				Transform hit = null;
-				foreach (Transform c in t.m_children) if (c.name == part) { hit = c; break; }
-				if ((t = hit) == null) return null;
-			}
-			return t;
-		}
 	}
 
 	public static class Time
@@ -365,8 +341,6 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static void Log(object message) => Console.WriteLine(message);
-		public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
 		public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
 		public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
 	}
@@ -386,14 +360,13 @@ namespace UnityEngine
 	// Only looked for (the plug-in skips emitters that have one); it simulates nothing.
 	public class ParticleSystem : Component { }
 
-	public enum HumanBodyBones { Hips = 0, Head = 10 }
+	public enum HumanBodyBones { Head = 10 }
 
-	// Humanoid only once the host gives it bones (Host.HumanBone).
+	// No avatar is ever given here, so never humanoid and no bones.
 	public class Animator : Behaviour
 	{
-		internal Dictionary<HumanBodyBones, Transform> m_bones;
-		public bool isHuman => m_bones != null;
-		public Transform GetBoneTransform(HumanBodyBones bone) => m_bones != null && m_bones.TryGetValue(bone, out Transform t) ? t : null;
+		public bool isHuman => false;
+		public Transform GetBoneTransform(HumanBodyBones bone) => null;
 	}
 
 	public class AnimationEvent
@@ -427,13 +400,7 @@ namespace UnityEngine.SceneManagement
 	{
 		internal static readonly List<string> s_names = new List<string> { "main", "DontDestroyOnLoad" };
 		internal static Scene s_active = new Scene { handle = 1 }, s_dontDestroy = new Scene { handle = 2 };
-		public static Scene GetActiveScene() => s_active;
 		public static bool SetActiveScene(Scene scene) { if (!scene.IsValid()) return false; s_active = scene; return true; }
 		public static Scene CreateScene(string sceneName) { s_names.Add(sceneName); return new Scene { handle = s_names.Count }; }
-		public static void MoveGameObjectToScene(GameObject go, Scene scene)
-		{
-			if (go == null || !scene.IsValid() || go.transform.m_parent != null) throw new ArgumentException("MoveGameObjectToScene needs a root GameObject and a valid scene");
-			go.m_scene = scene;
-		}
 	}
 }

@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine's rendering classes (the engine is not on this machine; there is no GPU):
-// renderers, meshes and LOD groups keep their values and give world bounds; shaders, materials, command
-// buffers and render textures record nothing and draw nothing; an asynchronous GPU readback finishes at once
-// with an error. AssetBundle.LoadFromMemory parses no real bundle: empty bytes give null (invalid data, as in
-// Unity), any other bytes a bundle holding no assets.
+// renderers and meshes keep their values and give world bounds; LOD groups hold no levels; shaders,
+// materials, command buffers and render textures record nothing and draw nothing; an asynchronous GPU
+// readback finishes at once with an error. AssetBundle.LoadFromMemory parses no real bundle: empty bytes
+// give null (invalid data, as in Unity), any other bytes a bundle holding no assets.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -10,8 +10,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, R8 = 16 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureFormat { R8 = 16 }
+    public enum RenderTextureReadWrite { Linear }
 
     public class Mesh : Object
     {
@@ -60,18 +60,13 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
 
     public class LODGroup : Component
     {
-        private LOD[] m_lods = new LOD[0];
-        public int lodCount => m_lods.Length;
-        public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = lods == null ? new LOD[0] : (LOD[])lods.Clone();
+        public int lodCount => 0;
+        public LOD[] GetLODs() => new LOD[0];
     }
 
     public class Light : Behaviour { }
@@ -90,8 +85,7 @@ namespace UnityEngine
     // Holds no properties: the shader would declare them, and none is ever loaded here.
     public class Material : Object
     {
-        public Shader shader { get; set; }
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
         public bool HasProperty(int nameID) => false;
         public Texture GetTexture(int nameID) => null;
         public Vector2 GetTextureScale(int nameID) => new Vector2(1f, 1f);
@@ -118,12 +112,9 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public int width { get; private set; }
-        public int height { get; private set; }
-        public RenderTextureFormat format { get; private set; }
         private RenderTexture() { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-            => new RenderTexture { width = width, height = height, format = format };
+            => new RenderTexture();
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
@@ -144,9 +135,7 @@ namespace UnityEngine.Rendering
 {
     public struct RenderTargetIdentifier
     {
-        private readonly Texture m_texture;
-        public RenderTargetIdentifier(Texture tex) { m_texture = tex; }
-        public static implicit operator RenderTargetIdentifier(RenderTexture tex) => new RenderTargetIdentifier(tex);
+        public static implicit operator RenderTargetIdentifier(RenderTexture tex) => default;
     }
 
     // Records nothing: no GPU to execute on.
@@ -163,7 +152,6 @@ namespace UnityEngine.Rendering
 
     public struct AsyncGPUReadbackRequest
     {
-        public bool done => true;
         public bool hasError => true;
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
             => throw new InvalidOperationException("AsyncGPUReadbackRequest: the request failed (no GPU in this stand-in)");
