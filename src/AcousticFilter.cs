@@ -845,6 +845,8 @@ namespace ElmeLix
                 filter.DistanceGain = 1f;
                 filter.ClearAir();
                 filter.Placed = false;
+                // A negative stamp has no measure behind it: on again, every sound is measured anew.
+                filter.CheckedGen = -1;
                 filter.RouteSpread = 0f;
                 filter.AnalyticActive = false;
                 filter.AnalyticPoseValid = false;

@@ -730,10 +730,12 @@ namespace ElmeLix
         // sounds re-measured if anything about them changed.
         internal static void Recheck(Vector3 listener)
         {
-            // A changed muffling setting (strength, or muffling off) re-measures every playing sound, as a
-            // change of the whole world would; with muffling off, that clears them.
+            // A changed muffling setting (strength, or muffling off) or "Under water" re-measures every playing
+            // sound, as a change of the whole world would; with muffling off, that clears them.
             float strength = AcousticMath.OcclusionStrength;
-            if (strength != s_strength) { s_strength = strength; WorldChanged(listener, true, false); }
+            bool underwater = Plugin.UnderwaterOn.Value;
+            if (strength != s_strength || underwater != s_underwater)
+            { s_strength = strength; s_underwater = underwater; WorldChanged(listener, true, false); }
             bool occlusion = Plugin.Occlusion.Value;
             bool hrtf = Plugin.Hrtf.Value;
             float now = Time.time;
@@ -769,6 +771,7 @@ namespace ElmeLix
 
         internal static int WorldGen;
         private static float s_strength = 1f;   // the muffling strength sounds were last measured with
+        private static bool s_underwater = true; // and the "Under water" setting
         internal static int DoorGen;
         private const int Kept = 64;             // how many recent changes the ledger holds
         static readonly Vector3[] ChangeAt = new Vector3[Kept];

@@ -229,6 +229,20 @@ namespace ElmeLix.Tests
             Assert.InRange(Scene.Rms(Src(air))[0] / dry, 0.9f, 1.1f);
         }
 
+        [Fact]
+        public void UnderWaterSwitchedOffAndOnReachesASoundAlreadyPlayingWhileTheListenerStandsStill()
+        {
+            Stage(ground: false);
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_waterLevel = 0f;
+            ZSFX under = Scene.Sound("under", new Vector3(0f, -4f, 5f), loop: true);
+            Scene.Run(30, under);
+            Assert.InRange(Filter(under).TargetGain, 0.025f, 0.045f);
+            Plugin.UnderwaterOn.Value = false; Scene.Run(60, under);
+            Assert.Equal(1f, Filter(under).TargetGain, 3);
+            Plugin.UnderwaterOn.Value = true; Scene.Run(60, under);
+            Assert.InRange(Filter(under).TargetGain, 0.025f, 0.045f);
+        }
+
         // --- 6. Random loop start ----------------------------------------------------------------
 
         [Fact]

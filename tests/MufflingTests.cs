@@ -128,6 +128,18 @@ namespace ElmeLix.Tests
         }
 
         [Fact]
+        public void TheMasterSwitchBackOnMufflesAPlayingLoopAgainWhileTheListenerStandsStill()
+        {
+            Ground(); Player(Vector3.zero);
+            Wall(new Vector3(0f, 2f, 4f), new Vector3(6f, 4f, 0.2f));
+            ZSFX loop = Sound("loop", new Vector3(0f, 1.6f, 8f), loop: true);
+            Run(30, loop); Muffled(loop);
+            Plugin.Enabled.Value = false; Run(30, loop); Clear(loop);
+            Plugin.Enabled.Value = true; Run(60, loop);
+            Muffled(loop);
+        }
+
+        [Fact]
         public void Job4_VolumeRaysSampleALargeSourcePastAnEdge_TheSphereRadiusWidensPointSounds()
         {
             Ground(); Player(Vector3.zero);
