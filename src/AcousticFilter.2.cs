@@ -692,8 +692,8 @@ namespace ElmeLix
             int last;
 
             // At unity gain and an open cutoff, both current and target, the buffer passes
-            // untouched.
-            if (m_gain >= 0.999f && tg >= 0.999f && m_cutoff >= 20000f && tc >= 20000f)
+            // untouched; a gain above unity still needs the work.
+            if (m_gain >= 0.999f && m_gain <= 1.001f && tg >= 0.999f && tg <= 1.001f && m_cutoff >= 20000f && tc >= 20000f)
             {
                 // The last frame is kept as the filter state, so that when filtering resumes it
                 // starts from the current signal rather than from zero, without a step.

@@ -1111,8 +1111,9 @@ namespace ElmeLix
             bool dipOn = DipFilter(frames, restart);
             m_primed = false;
             // These thresholds mirror NeedsWork and the open-lowpass test in SmoothOcclusion. All
-            // four must hold, or a glide still in progress would be cut short.
-            if (!airOn && !dipOn && m_gain >= 0.999f && tg >= 0.999f && m_cutoff >= 20000f && tc >= 20000f)
+            // must hold, or a glide still in progress, or a level above unity, would be cut short.
+            if (!airOn && !dipOn && m_gain >= 0.999f && m_gain <= 1.001f && tg >= 0.999f && tg <= 1.001f
+                && m_cutoff >= 20000f && tc >= 20000f)
             {
                 // Still at unity and wide open: the samples pass unchanged. The state
                 // stays at the last input, so the next callback out of bypass starts there.

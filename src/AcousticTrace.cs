@@ -258,7 +258,7 @@ namespace ElmeLix
             // The table is cleared every call, so sources from the previous snapshot cannot carry
             // over.
             for (int i = 0; i < Top; i++) { TopSources[i] = null; TopScores[i] = 0f; }
-            int playing = 0, active = 0, routed = 0, stale = 0;
+            int playing = 0, active = 0, routed = 0, stale = 0, ranked = 0;
             float maxStale = 0f;
             foreach (AcousticFilter f in AcousticFilter.Live)
             {
@@ -283,6 +283,7 @@ namespace ElmeLix
                 // ahead of them.
                 if (!f.Active) score *= 0.05f;
                 if (score <= 0f) continue;
+                ranked++;
                 // A score is inserted before the first entry it strictly exceeds, so ties stay
                 // behind existing entries. The shift drops the entry in the last slot. Empty slots
                 // hold 0, so any positive score fills them.
@@ -309,7 +310,7 @@ namespace ElmeLix
                 .Append(" playing=").Append(playing).Append(" active=").Append(active)
                 .Append(" routed=").Append(routed).Append(" pathOlderThan2s=").Append(stale)
                 .Append(" maxPathAge=").Append(maxStale.ToString("F2", CultureInfo.InvariantCulture))
-                .Append("s selected=").Append(Top).Append(" (estimated, not final rendered output)");
+                .Append("s selected=").Append(Mathf.Min(ranked, Top)).Append(" (estimated, not final rendered output)");
             Plugin.Log.LogInfo(Text.ToString());
 
             for (int i = 0; i < Top; i++)

@@ -232,9 +232,9 @@ namespace ElmeLix
             if (starting && s_pan != 0f)
             {
                 var a = go.GetComponent<AudioSource>();
-                // Adds the current pan into the headroom the clip's own pan leaves: p 0.5 with
+                // Adds the current pan into the headroom the clip's own saved pan leaves: p 0.5 with
                 // s_pan 0.4 becomes 0.7, so a clip already at one side is not pushed past it.
-                if (a != null) { float p = a.panStereo; RememberPan(a); a.panStereo = Mathf.Clamp(p + s_pan * (1f - Mathf.Abs(p)), -1f, 1f); }
+                if (a != null) { RememberPan(a); float p = a.GetComponent<AcousticFilter>().OriginalAmbientPan; a.panStereo = Mathf.Clamp(p + s_pan * (1f - Mathf.Abs(p)), -1f, 1f); }
             }
             var af = go.GetComponent<AcousticFilter>();
             if (af == null) { if (s_gain >= 0.999f && !AcousticFilter.GlobalActive) return; af = go.AddComponent<AcousticFilter>(); }

@@ -133,9 +133,10 @@ internal static class Bounces
         }
 
         s_cast = cast;
-        // Without a second pass the first bounces are published at once; otherwise Complete
-        // publishes them together with the second-bounce results so both stay in step.
-        if (!second)
+        // Without a second pass, or with nothing for it to cast, the first bounces are published
+        // at once; otherwise Complete publishes them together with the second-bounce results so
+        // both stay in step.
+        if (!second || cast == 0)
         {
             for (int i = 0; i < Count; i++)
             {

@@ -193,8 +193,8 @@ namespace ElmeLix
 				f.MeterIn = 0; f.MeterOut = 0;
 			}
 			if (level_in <= 1e-9) return "level: nothing measured";
-			// Sorted from the greatest cut to the greatest boost; only the first six are printed.
-			Levels.Sort(delegate (KeyValuePair<float, string> a, KeyValuePair<float, string> b) { return a.Key.CompareTo(b.Key); });
+			// Sorted from the greatest change, cut or boost, down; only the first six are printed.
+			Levels.Sort(delegate (KeyValuePair<float, string> a, KeyValuePair<float, string> b) { return System.Math.Abs(b.Key).CompareTo(System.Math.Abs(a.Key)); });
 
 			System.Text.StringBuilder sb = new System.Text.StringBuilder("level after processing " + (10 * System.Math.Log10(level_out / level_in)).ToString("+0.0;-0.0") + " dB overall; most changed:");
 			for (int i = 0; i < Levels.Count && i < 6; i++) sb.Append(" " + Levels[i].Value + ";");

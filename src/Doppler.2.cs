@@ -33,10 +33,11 @@ namespace ElmeLix
         internal static void Update(AcousticFilter f, float dist, float dt)
         {
             // Any of these only stores the distance, leaving the last speed and shift as they
-            // were.
+            // were; with the distance setting off the shift goes back to none.
             if (f.PrevDist < 0f || s_jumped || dt <= 1e-4f || !Plugin.RealDistance.Value)
             {
                 f.PrevDist = dist;
+                if (!Plugin.RealDistance.Value) f.Doppler = 1f;
                 return;
             }
 

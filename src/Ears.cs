@@ -19,6 +19,8 @@ namespace ElmeLix {
     static Ears s_measured;
     static volatile Ears s_current;
     static int s_making;
+    // The rate last asked for; a set built for an older request isn't published.
+    static volatile int s_wanted;
     internal static Ears Current { get { return s_current; } }
 
     private Ears(int rate, int cols, int n, float[] heights, float[] taps, float[] delays) {
@@ -76,6 +78,7 @@ namespace ElmeLix {
 
     internal static void Use(int rate) {
       Ears measured = s_measured, current = s_current;
+      if (rate > 0) s_wanted = rate;
       // Once Load has run, s_current is never null.
       if (measured == null || rate <= 0 || current.Rate == rate) return;
       if (rate == measured.Rate) { s_current = measured; return; }
@@ -85,7 +88,7 @@ namespace ElmeLix {
       if (Interlocked.Exchange(ref s_making, 1) != 0) return;
       ThreadPool.QueueUserWorkItem(delegate {
         // The finished set is published whole through the volatile field.
-        try { s_current = measured.At(rate); }
+        try { Ears made = measured.At(rate); if (s_wanted == rate) s_current = made; }
         finally { Interlocked.Exchange(ref s_making, 0); }
       });
     }

@@ -244,9 +244,9 @@ namespace ElmeLix
                 Levels.Add(new KeyValuePair<float, string>(db, f.name + " " + db.ToString("+0.0;-0.0") + " dB at " + f.LastDist.ToString("F0") + " m [" + f.Explain() + "]"));
             }
             if (sumIn <= 1e-9) return "level: nothing measured";
-            // Sorted ascending, so the most attenuated filters come first, and at most six are
-            // listed.
-            Levels.Sort((a, b) => a.Key.CompareTo(b.Key));
+            // Sorted by the size of the change, cut or boost, so the most changed filters come
+            // first, and at most six are listed.
+            Levels.Sort((a, b) => Math.Abs(b.Key).CompareTo(Math.Abs(a.Key)));
             var sb = new System.Text.StringBuilder("level after processing " + (10 * Math.Log10(sumOut / sumIn)).ToString("+0.0;-0.0") + " dB overall; most changed:");
             for (int i = 0; i < Levels.Count && i < 6; i++) sb.Append(" " + Levels[i].Value + ";");
             return sb.ToString();

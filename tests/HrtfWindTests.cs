@@ -126,6 +126,24 @@ namespace ElmeLix.Tests
             Assert.True(up[0] < 1f && up[1] < up[0], all);
         }
 
+        // With no air, no ground dip (Realistic distance off) and the lowpass open, the wind's
+        // lift above unity is still heard, not passed through at unity.
+        [Fact]
+        public void TheWindsLiftIsHeardWithAirAndRealisticDistanceOff()
+        {
+            Plugin.Hrtf.Value = false; Plugin.Air.Value = false; Plugin.RealDistance.Value = false;
+            ZSFX[] z = Open(new Vector3(0f, 1.6f, 10f));
+            float lift = Carry(z, -Vector3.forward, 1f)[0];
+            AudioSource src = z[0].GetComponent<AudioSource>();
+            float[] clip = new float[4800];
+            src.clip.GetData(clip, src.timeSamples);
+            float[] d = Host.Render(src, 4800, 1);
+            double a = 0, b = 0;
+            for (int i = 0; i < d.Length; i++) { a += clip[i] * clip[i]; b += d[i] * d[i]; }
+            Assert.True(lift > 1.02f, lift.ToString());
+            Assert.Equal(lift, (float)Math.Sqrt(b / a), 2);
+        }
+
         [Theory]
         [InlineData("off")]
         [InlineData("sheltered")]
