@@ -363,14 +363,14 @@ namespace ElmeLix
             // cepstrum. Folding it (doubling bins 1 to 511, keeping 0 and 512, zeroing the rest)
             // gives the minimum-phase log spectrum after the forward transform.
             Ears.Fft(spectrum, scratch, true);                   // cepstrum
-            var line = new double[1024];             // folded into a causal, minimum-phase cepstrum
-            line[0] = spectrum[0];
-            line[512] = spectrum[512];
-            for (int i = 1; i < 512; i++) line[i] = 2 * spectrum[i];
+            var folded = new double[1024];           // folded into a causal, minimum-phase cepstrum
+            folded[0] = spectrum[0];
+            folded[512] = spectrum[512];
+            for (int i = 1; i < 512; i++) folded[i] = 2 * spectrum[i];
             int cutoffs = (int)(AirMax / AirStep) + 1;
             var taps = new float[cutoffs * AirTaps];
             var counts = new byte[cutoffs];
-            int shapes = 0;
+            int bands = 0;
             var bandLoss = new double[90];
             var bandCos = new double[90 * AirTaps];
             var bandSin = new double[90 * AirTaps];
@@ -378,24 +378,24 @@ namespace ElmeLix
             // That is 88 bands at most (log2(160) × 12 ≈ 87.9), which fits the 90 slots.
             for (double hz = 100; hz <= 16001 && hz < 0.45 * rate; hz *= System.Math.Pow(2, 1.0 / 12))
             {
-                bandLoss[shapes] = AirAbsorption(hz, K, humidity);
+                bandLoss[bands] = AirAbsorption(hz, K, humidity);
                 for (int tap = 0; tap < AirTaps; tap++)
                 {
                     double theta = 2 * System.Math.PI * hz / rate * tap;
-                    bandCos[shapes * AirTaps + tap] = System.Math.Cos(theta);
-                    bandSin[shapes * AirTaps + tap] = System.Math.Sin(theta);
+                    bandCos[bands * AirTaps + tap] = System.Math.Cos(theta);
+                    bandSin[bands * AirTaps + tap] = System.Math.Sin(theta);
                 }
-                shapes++;
+                bands++;
             }
             var small = new double[AirTaps];
             var best = new double[AirTaps];
             for (int i = 0; i < cutoffs; i++)
             {
-                double loss = i * AirStep;
+                double dist = i * AirStep;
                 // The log magnitude is linear in distance, so one folded cepstrum scaled by the
                 // step's metres serves every step. Exponentiating the complex result and
                 // transforming back gives the minimum-phase impulse.
-                for (int k = 0; k < 1024; k++) { spectrum[k] = line[k] * loss; scratch[k] = 0; }
+                for (int k = 0; k < 1024; k++) { spectrum[k] = folded[k] * dist; scratch[k] = 0; }
                 Ears.Fft(spectrum, scratch, false);
                 for (int k = 0; k < 1024; k++)
                 {
@@ -404,20 +404,20 @@ namespace ElmeLix
                     scratch[k] = m * System.Math.Sin(ph);
                 }
                 Ears.Fft(spectrum, scratch, true);
-                double full = AirShape(spectrum, AirTaps, loss, bandCos, bandSin, bandLoss, shapes, best);
+                double full = AirShape(spectrum, AirTaps, dist, bandCos, bandSin, bandLoss, bands, best);
                 int n = AirTaps;
                 // Tries four, eight, then twelve taps and keeps the first within 0.1 dB of the
                 // sixteen-tap error; otherwise all sixteen stay.
                 for (int m = 4; m < AirTaps; m += 4)
                 {
-                    if (AirShape(spectrum, m, loss, bandCos, bandSin, bandLoss, shapes, small) <= full + 0.1)
+                    if (AirShape(spectrum, m, dist, bandCos, bandSin, bandLoss, bands, small) <= full + 0.1)
                     {
                         n = m;
                         System.Array.Copy(small, best, AirTaps);
                         break;
                     }
                 }
-                if (n == AirTaps) AirShape(spectrum, AirTaps, loss, bandCos, bandSin, bandLoss, shapes, best);
+                if (n == AirTaps) AirShape(spectrum, AirTaps, dist, bandCos, bandSin, bandLoss, bands, best);
                 counts[i] = (byte)n;
                 for (int k = 0; k < AirTaps; k++) taps[i * AirTaps + k] = (float)best[k];
             }
