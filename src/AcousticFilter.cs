@@ -552,10 +552,10 @@ namespace ElmeLix
         private bool AirFilter(int frames, bool restart)
         {
             var f = AirFiltersNow();
-            float fg = AirDistance;
+            float target = AirDistance;
             // Distance glides with the same 0.15 s time constant as gain. A restart or the first
             // call jumps straight to the target.
-            m_airDist = restart || m_airDist < 0 ? fg : m_airDist + (fg - m_airDist) * Glide(frames);
+            m_airDist = restart || m_airDist < 0 ? target : m_airDist + (target - m_airDist) * Glide(frames);
             // At or below the bypass distance, the top band would lose under half a decibel, so
             // the filter is skipped.
             if (f == null || m_airDist <= f.Bypass)
