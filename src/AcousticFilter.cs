@@ -1144,9 +1144,7 @@ namespace ElmeLix
                         st[c] += a * (p[idx] - st[c]);                  // occlusion lowpass
                         float filtered = st[c];
                         st[c + MaxChannels] += a * (filtered - st[c + MaxChannels]); // second stage
-                        float v = st[c + MaxChannels] * g;
-
-                        p[idx] = v;
+                        p[idx] = st[c + MaxChannels] * g;
                         ++idx;
                     }
                 }
@@ -1154,8 +1152,7 @@ namespace ElmeLix
                 // ground dip.
                 if (airOn)
                 {
-                    var taps = m_airTaps;
-                    fixed (float* tp = taps, hp = m_airHistory)
+                    fixed (float* tp = m_airTaps, hp = m_airHistory)
                         for (int ch = 0; ch < channels; ch++) Air(p + ch, channels, frames, tp, hp + ch * 15, m_airGroups);
                 }
                 if (dipOn)
