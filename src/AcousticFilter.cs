@@ -541,7 +541,7 @@ namespace ElmeLix
         // ----------------------------------------------------------------
         private float m_airDist = -1f;
         private int m_airGroups = 4;
-        private readonly float[] m_airTaps = new float[16];
+        private readonly float[] m_airTaps = new float[AirTaps];
         private readonly float[] m_airHistory = new float[120];
         private float m_dipDb;
         private float m_dipHz = 350f;
