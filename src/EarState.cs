@@ -99,7 +99,7 @@ sealed unsafe class EarState
         if (scratch == null || scratch.Length < total) t_scratch = scratch = new float[total];
 
         fixed (float* w = scratch, hL = m_hL, hR = m_hR, tL = m_tL, tR = m_tR,
-               plate = m_past, pastL = m_pastL, pastR = m_pastR, side0 = m_pastSide)
+               past = m_past, pastL = m_pastL, pastR = m_pastR, side0 = m_pastSide)
         {
             // Exact comparison: any change of position or amount fades the coefficients across
             // this call.
@@ -117,7 +117,7 @@ sealed unsafe class EarState
                 Copy(tL, hL, N); Copy(tR, hR, N);
                 m_dL = m_dtL; m_dR = m_dtR;
                 float seed = *mono;
-                for (int i = 0; i < P; i++) plate[i] = seed;
+                for (int i = 0; i < P; i++) past[i] = seed;
                 for (int i = 0; i < N - 1; i++) pastL[i] = pastR[i] = seed;
                 for (int i = 0; i < Lead; i++) side0[i] = side != null ? *side : 0f;
                 fade = false;
@@ -130,7 +130,7 @@ sealed unsafe class EarState
 
             // For a delay d the read reaches Lead + d + 4 samples before the current one, so P
             // must cover the largest delay.
-            Copy(plate, data0, P); Copy(mono, data0 + P, n);
+            Copy(past, data0, P); Copy(mono, data0 + P, n);
             Copy(pastL, joined, N - 1); Copy(pastR, joinedR, N - 1);
 
             Delay(data0 + P, joined + N - 1, n, m_dL, m_dtL);
@@ -143,11 +143,11 @@ sealed unsafe class EarState
             {
                 // One step per block of Step samples. n = 100 gives 13 blocks, each moving the
                 // taps 1/13 of the way.
-                float invert = 1f / ((n + Step - 1) / Step);
+                float invBlocks = 1f / ((n + Step - 1) / Step);
                 for (int m = 0; m < N; m++)
                 {
-                    step[m] = (tL[m] - hL[m]) * invert;
-                    step[N + m] = (tR[m] - hR[m]) * invert;
+                    step[m] = (tL[m] - hL[m]) * invBlocks;
+                    step[N + m] = (tR[m] - hR[m]) * invBlocks;
                 }
             }
 
@@ -174,7 +174,7 @@ sealed unsafe class EarState
             // Snaps to the exact targets so rounding in the summed steps does not build up.
             if (fade) { Copy(tL, hL, N); Copy(tR, hR, N); }
 
-            Copy(data0 + n, plate, P); Copy(joined + n, pastL, N - 1);
+            Copy(data0 + n, past, P); Copy(joined + n, pastL, N - 1);
             Copy(joinedR + n, pastR, N - 1);
 
             // The side signal is delayed by Lead to line up with the filters, then added to left
