@@ -53,10 +53,10 @@ namespace ElmeLix {
         int k = delays.Length;
         // Delays are stored byte-planar: byte j of every value, then byte j + 1. BitConverter uses
         // machine byte order.
-        byte[] blob = r.ReadBytes(4 * k), high = new byte[4];
+        byte[] blob = r.ReadBytes(4 * k), bytes = new byte[4];
         for (int i = 0; i < k; i++) {
-          for (int j = 0; j < 4; j++) high[j] = blob[j * k + i];
-          delays[i] = BitConverter.ToSingle(high, 0);
+          for (int j = 0; j < 4; j++) bytes[j] = blob[j * k + i];
+          delays[i] = BitConverter.ToSingle(bytes, 0);
         }
         byte[] hi = r.ReadBytes(k * n), lo = r.ReadBytes(k * n);
         // Samples are 16-bit, split into high and low planes, tap by tap. Each value is
