@@ -103,7 +103,7 @@ namespace ElmeLix {
       float[] delays = new float[m_delays.Length];
       float[] taps = new float[m_delays.Length * n];
       double[] re = new double[1024], im = new double[1024];
-      double[] logPower = new double[512 + 1];
+      double[] logMagnitude = new double[512 + 1];
       for (int ear = 0; ear < delays.Length; ear++) {
         // Delays are in samples: 10 at 48 kHz becomes 20 at 96 kHz.
         delays[ear] = m_delays[ear] * rate / Rate;
@@ -116,7 +116,7 @@ namespace ElmeLix {
         for (int i = 0; i <= 512; i++) {
           double power = re[i] * re[i] + im[i] * im[i];
           // Half the log of the power is the log magnitude. The floor avoids log(0).
-          logPower[i] = 0.5 * Math.Log(Math.Max(1E-12, power));
+          logMagnitude[i] = 0.5 * Math.Log(Math.Max(1E-12, power));
         }
         for (int bin = 0; bin <= 512; bin++) {
           // The same frequency read from the old grid. From 48 kHz to 44.1 kHz, bin 100 reads old
@@ -124,7 +124,7 @@ namespace ElmeLix {
           double source = Math.Min(512.0, bin * (double)rate / Rate);
           // Capped at 511, so left + 1 stays in range.
           int left = Math.Min(512 - 1, (int)source);
-          double value = logPower[left] + (logPower[left + 1] - logPower[left])
+          double value = logMagnitude[left] + (logMagnitude[left + 1] - logMagnitude[left])
               * (source - left);
           re[bin] = value;
           im[bin] = 0.0;
