@@ -215,7 +215,7 @@ namespace ElmeLix {
       float g = (float)(az - c);
       c %= Cols;
       // Column d wraps from the last column back to the first.
-      int d = (c + 1) % Cols, row = Rows * Cols;
+      int d = (c + 1) % Cols, perEar = Rows * Cols;
       dL = dR = 0f;
       fixed (float* p = m_taps, q = m_delays) {
         for (int i = 0; i < N; i++) hL[i] = hR[i] = 0f;
@@ -225,13 +225,13 @@ namespace ElmeLix {
           // The four weights sum to amount.
           float w = ((corner & 1) == 0 ? 1f - g : g)
               * (corner < 2 ? 1 - f : f) * amount;
-          int l = ringAt * Cols + col, r = row + l;
-          float* taps1 = p + l * N, taps2 = p + r * N;
+          int l = ringAt * Cols + col, r = perEar + l;
+          float* tapsL = p + l * N, tapsR = p + r * N;
           Vector4 wv = new Vector4(w);
           // N must be a multiple of 4, and hL and hR must hold at least N floats.
           for (int i = 0; i < N; i += 4) {
-            *(Vector4*)(hL + i) += *(Vector4*)(taps1 + i) * wv;
-            *(Vector4*)(hR + i) += *(Vector4*)(taps2 + i) * wv;
+            *(Vector4*)(hL + i) += *(Vector4*)(tapsL + i) * wv;
+            *(Vector4*)(hR + i) += *(Vector4*)(tapsR + i) * wv;
           }
           dL += q[l] * w;
           dR += q[r] * w;
