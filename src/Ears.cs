@@ -201,7 +201,7 @@ namespace ElmeLix {
     // tap by amount; the delays come back relative to the earlier ear.
     internal unsafe void Blend(float x, float y, float z, float amount,
         float* hL, float* hR, out float dL, out float dR) {
-      double mag = Math.Sqrt((double)(x * x + y * y + z * z));
+      double mag = Math.Sqrt(x * x + y * y + z * z);
       // A zero or NaN vector falls back to straight ahead along +z.
       if (!(mag > 1e-6)) { x = 0f; y = 0f; z = 1f; mag = 1.0; }
       // Azimuth in column units, zero at +z and increasing toward -x.
