@@ -5,7 +5,6 @@ using HarmonyLib;
 using Unity.Collections;
 using Unity.Jobs;
 using UnityEngine;
-using ElmeLix;
 
 namespace ElmeLix
 {
