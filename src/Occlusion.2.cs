@@ -50,23 +50,22 @@ namespace ElmeLix
             if (t != 0L) Cost.Add(ref Cost.Sound, t);
         }
 
-        private static void Run(ZSFX __instance, AudioSource ___m_audioSource)
+        private static void Run(ZSFX sfx, AudioSource src)
         {
-            AudioSource src = ___m_audioSource;
             if (!Plugin.Enabled.Value || src == null) return;
 
             // Cues are left alone here.
             {
-                AcousticFilter vf = __instance.GetComponent<AcousticFilter>();
+                AcousticFilter vf = sfx.GetComponent<AcousticFilter>();
                 if (vf != null && vf.Cue) return;
             }
 
             // Stackify's change is undone before this frame's values are worked out.
             if (Stackify.Active) Stackify.Restore(src);
 
-            if (Plugin.DebugLog.Value) Describe(__instance, src, __instance.GetComponent<AcousticFilter>());
+            if (Plugin.DebugLog.Value) Describe(sfx, src, sfx.GetComponent<AcousticFilter>());
 
-            AcousticFilter prepared = __instance.GetComponent<AcousticFilter>();
+            AcousticFilter prepared = sfx.GetComponent<AcousticFilter>();
 
             // World-space random ambience is handled as ambience while it is unplaced or
             // the player is enclosed.
@@ -74,27 +73,27 @@ namespace ElmeLix
             {
                 // An unplaced or enclosed world ambience is only muffled; a stopped source is
                 // applied as idle.
-                if (src.spatialBlend < 0.5f || Room.Enclosure >= 0.35f) { Ambience.Apply(__instance.gameObject, !src.isPlaying); return; }
+                if (src.spatialBlend < 0.5f || Room.Enclosure >= 0.35f) { Ambience.Apply(sfx.gameObject, !src.isPlaying); return; }
             }
 
             if (src.spatialBlend < 0.5f)
             {
                 // Unplaced sounds: ambience is muffled by how enclosed the player is; the
                 // rest go on only when PlayerSounds places them.
-                if (Ambience.IsAmbient(src)) { Ambience.Apply(__instance.gameObject, !src.isPlaying); return; }
-                else if (!PlayerSounds.Place(__instance, src)) return;
+                if (Ambience.IsAmbient(src)) { Ambience.Apply(sfx.gameObject, !src.isPlaying); return; }
+                else if (!PlayerSounds.Place(sfx, src)) return;
             }
 
             AudioListener listener = AudioMan.instance != null ? AudioMan.instance.GetActiveAudioListener() : null;
             if (listener == null) return;
 
             Vector3 l = listener.transform.position;
-            Vector3 source = __instance.transform.position;
+            Vector3 source = sfx.transform.position;
             Vector3 to = source - l;
             float dist = to.magnitude;
 
             // Undo sets its own reverb mix, which the room reverb below overwrites when it is on.
-            Mist.Undo(__instance, src, dist);
+            Mist.Undo(sfx, src, dist);
 
             // The reverb send grows with distance, the more slowly the more the room absorbs.
             bool rev = Plugin.RoomReverb.Value && !src.bypassReverbZones;
@@ -108,14 +107,14 @@ namespace ElmeLix
             bool hrtf = Plugin.Hrtf.Value;
             // Despite its name, this flag muffles hard further down: gain × 0.45 and low-pass at
             // 400 Hz or below.
-            bool indoorOut = Underwater.Muffles(source, __instance.transform);
+            bool indoorOut = Underwater.Muffles(source, sfx.transform);
 
             bool idle = !src.isPlaying;
             float blocker = float.MaxValue;
             Collider firstBlocker = null;
             if (prepared != null)
             {
-                Area.Measure(prepared, __instance.transform);
+                Area.Measure(prepared, sfx.transform);
                 prepared.Stereo = src.clip != null && src.clip.channels > 1;
             }
             // The structure the sound belongs to does not block it.
@@ -140,13 +139,13 @@ namespace ElmeLix
 
             if (prepared == null)
             {
-                prepared = __instance.gameObject.AddComponent<AcousticFilter>();
+                prepared = sfx.gameObject.AddComponent<AcousticFilter>();
                 s_added++;
             }
             prepared.Kind = AcousticFilter.Kinds.Sfx;
             prepared.Placed = true;
             bool ambient = prepared.WorldRandomAmbient;
-            prepared.NativeReverbLoop = __instance.m_distanceReverb;
+            prepared.NativeReverbLoop = sfx.m_distanceReverb;
             prepared.Physical(Plugin.RealDistance.Value && !prepared.Voice && !ambient);
             Budget.Note(prepared, dist);
             if (Bounces.EchoGain > 0.003f) prepared.EnsureEcho();
@@ -180,7 +179,7 @@ namespace ElmeLix
 
             if (hrtf)
             {
-                prepared.TakePanning(BaseSpreadOf(__instance, src));
+                prepared.TakePanning(BaseSpreadOf(sfx, src));
                 Vector3 sm = source - l;
                 prepared.SetDirection(sm.sqrMagnitude > 0.0001f
                     ? listener.transform.InverseTransformDirection(sm.normalized) : Vector3.forward);
@@ -202,7 +201,7 @@ namespace ElmeLix
             if (Plugin.DebugLog.Value && occ > s_worstOcc)
             {
                 s_worstOcc = occ;
-                s_worst = __instance.name + " " + dist.ToString("F1") + " m, " + occ.ToString("F2")
+                s_worst = sfx.name + " " + dist.ToString("F1") + " m, " + occ.ToString("F2")
                     + " walls: gain " + gain.ToString("F2") + ", low-pass " + cutoff.ToString("F0") + " Hz";
             }
         }

@@ -113,21 +113,20 @@ namespace ElmeLix
             Run(__instance, ___m_audioSource);
             if (t0 != 0) Cost.Add(ref Cost.Sound, t0);
         }
-        private static void Run(ZSFX __instance, AudioSource ___m_audioSource)
+        private static void Run(ZSFX sfx, AudioSource src)
         {
-            var src = ___m_audioSource;
             if (!Plugin.Enabled.Value || src == null) return;
             // A cue carries its own route.
-            var claim = __instance.GetComponent<AcousticFilter>();
+            var claim = sfx.GetComponent<AcousticFilter>();
             if (claim != null && claim.Cue) return;
             if (Stackify.Active) Stackify.Restore(src);
 
-            if (Plugin.DebugLog.Value) Describe(__instance, src, claim);
+            if (Plugin.DebugLog.Value) Describe(sfx, src, claim);
 
             // Unplaced world ambience is dulled by how enclosed the listener is.
             if (claim != null && claim.WorldRandomAmbient && src.spatialBlend < 0.5f)
             {
-                Ambience.Apply(__instance.gameObject, !src.isPlaying);
+                Ambience.Apply(sfx.gameObject, !src.isPlaying);
                 return;
             }
             if (claim != null && claim.WorldRandomAmbient) Ambience.Forget(claim);
@@ -137,7 +136,7 @@ namespace ElmeLix
             // is its resume.
             if (freeRunningWorldNoise && !s_resume)
             {
-                Starts.HoldAir(__instance, src);
+                Starts.HoldAir(sfx, src);
                 return;
             }
 
@@ -145,26 +144,26 @@ namespace ElmeLix
             {
                 if (Ambience.IsAmbient(src))
                 {
-                    Ambience.Apply(__instance.gameObject, !src.isPlaying);
+                    Ambience.Apply(sfx.gameObject, !src.isPlaying);
                     return;
                 }
                 // An unplaced sound that is not ambience goes on only if PlayerSounds.Place
                 // accepts it. Otherwise the game plays it unchanged.
-                if (!PlayerSounds.Place(__instance, src)) return;
+                if (!PlayerSounds.Place(sfx, src)) return;
             }
             var listener = AudioMan.instance != null ? AudioMan.instance.GetActiveAudioListener() : null;
             if (listener == null) return;
 
             Vector3 lp = listener.transform.position;
-            Vector3 sp = __instance.transform.position;
+            Vector3 sp = sfx.transform.position;
             Vector3 delta = sp - lp;
             float dist = delta.magnitude;
 
-            Mist.Undo(__instance, src, dist);
+            Mist.Undo(sfx, src, dist);
 
             bool useRoom = Plugin.RoomReverb.Value && !src.bypassReverbZones;
             bool hrtf = Plugin.Hrtf.Value;
-            bool underwater = Underwater.Muffles(sp, __instance.transform);
+            bool underwater = Underwater.Muffles(sp, sfx.transform);
             float submerged = Underwater.SubmergedAmount(sp);
 
             // A sound's occlusion and its interaction are facts about where it was
@@ -175,7 +174,7 @@ namespace ElmeLix
             if (first && claim != null)
             {
                 claim.Interacted = claim.MadeByYou;
-                if (!claim.Interacted && Interaction.From(__instance.transform, claim))
+                if (!claim.Interacted && Interaction.From(sfx.transform, claim))
                 {
                     claim.Interacted = true;
                     claim.Touch = Interaction.Last;
@@ -193,7 +192,7 @@ namespace ElmeLix
             // How wide this sound really is - read from its model.
             if (claim != null)
             {
-                Area.Measure(claim, __instance.transform);
+                Area.Measure(claim, sfx.transform);
                 claim.Stereo = src.clip != null && src.clip.channels > 1;
             }
 
@@ -203,7 +202,7 @@ namespace ElmeLix
             var block = Block.Clear;
             float occ = 0f;
             if (s_resume) { occ = s_resumeOcc; block = s_resumeBlock; }
-            else if (first && Plugin.Occlusion.Value && !Mine(__instance.transform, claim))
+            else if (first && Plugin.Occlusion.Value && !Mine(sfx.transform, claim))
             {
                 // Measured later; the sound is held until then, from where it
                 // was touched if that is known.
@@ -212,7 +211,7 @@ namespace ElmeLix
                 // The touched position is used only when the sound counts as interacted and its
                 // Touch still reads a position.
                 bool fromMouth = claim != null && claim.Interacted && claim.Touch.Now(out mouth);
-                Starts.Hold(__instance, src, fromMouth ? mouth : sp, fromMouth);
+                Starts.Hold(sfx, src, fromMouth ? mouth : sp, fromMouth);
                 return;
             }
             // Own is static and read by Counts for every ray. Clearing it here, before any later
@@ -229,7 +228,7 @@ namespace ElmeLix
             // for the debug line.
             if (claim == null)
             {
-                claim = __instance.gameObject.AddComponent<AcousticFilter>();
+                claim = sfx.gameObject.AddComponent<AcousticFilter>();
                 s_added++;
             }
 
@@ -238,7 +237,7 @@ namespace ElmeLix
             claim.InWaterAmount = submerged;
 
             bool worldRandom = claim.WorldRandomAmbient;
-            claim.NativeReverbLoop = __instance.m_distanceReverb;
+            claim.NativeReverbLoop = sfx.m_distanceReverb;
 
             // Real distance is never used for voices or world ambience.
             claim.Physical(Plugin.RealDistance.Value && !claim.Voice && !worldRandom, false);
@@ -275,7 +274,7 @@ namespace ElmeLix
                 claim.RouteSpread = 0f;
                 claim.RoutePoint = sp;
 
-                claim.UnderAmount = Underwater.SourceAmount(sp, __instance.transform);
+                claim.UnderAmount = Underwater.SourceAmount(sp, sfx.transform);
                 // Underwater dulling is applied on top of the wall result.
                 Underwater.Apply(ref freq, ref low, claim.UnderAmount);
                 claim.DistanceGain = claim.PastRange(dist);
@@ -288,7 +287,7 @@ namespace ElmeLix
 
             if (hrtf)
             {
-                claim.TakePanning(BaseSpreadOf(__instance, src));
+                claim.TakePanning(BaseSpreadOf(sfx, src));
                 // The listener's parent when it has one.
                 Transform ear = listener.transform.parent != null ? listener.transform.parent : listener.transform;
                 Vector3 dir = sp - ear.position;
@@ -312,7 +311,7 @@ namespace ElmeLix
             if (Plugin.DebugLog.Value && occ > s_worstOcc)
             {
                 s_worstOcc = occ;
-                s_worst = __instance.name + " " + dist.ToString("F1") + " m, " + occ.ToString("F2") + " walls: gain " +
+                s_worst = sfx.name + " " + dist.ToString("F1") + " m, " + occ.ToString("F2") + " walls: gain " +
                     freq.ToString("F2") + ", low-pass " + low.ToString("F0") + " Hz";
             }
         }

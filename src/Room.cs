@@ -948,7 +948,7 @@ namespace ElmeLix
                 Cost.AddTick(tickStart, gcBefore);
             }
 
-            private static void Run(AudioMan __instance)
+            private static void Run(AudioMan audioMan)
             {
                 WriteLog();
                 // With the feature off, or both of its uses off, state is restored once and
@@ -973,7 +973,7 @@ namespace ElmeLix
                     s_environmentSelected = wet;
                     s_roomDirty = true;
                 }
-                AudioListener listener = __instance.GetActiveAudioListener();
+                AudioListener listener = audioMan.GetActiveAudioListener();
                 if (listener == null) return;
 
                 long rays = Cost.Start();
