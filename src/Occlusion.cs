@@ -244,8 +244,8 @@ namespace ElmeLix
 
             Budget.Note(claim, dist);
 
-            float freq = 1f;
-            float low = 22000f;
+            float gain = 1f;
+            float cutoff = 22000f;
             if (first)
             {
                 // Measured once, at the start.
@@ -266,20 +266,20 @@ namespace ElmeLix
                 claim.Walls = Corners.From(block);
                 if (s_resumeHasSpectrum)
                 {
-                    freq = s_resumeGain;
-                    low = s_resumeCutoff;
+                    gain = s_resumeGain;
+                    cutoff = s_resumeCutoff;
                 }
-                else Wall(block, out freq, out low);
+                else Wall(block, out gain, out cutoff);
                 claim.Routed = false;
                 claim.RouteSpread = 0f;
                 claim.RoutePoint = sp;
 
                 claim.UnderAmount = Underwater.SourceAmount(sp, sfx.transform);
                 // Underwater dulling is applied on top of the wall result.
-                Underwater.Apply(ref freq, ref low, claim.UnderAmount);
+                Underwater.Apply(ref gain, ref cutoff, claim.UnderAmount);
                 claim.DistanceGain = claim.PastRange(dist);
                 claim.SetAir(dist);
-                claim.Set(freq, low, true);
+                claim.Set(gain, cutoff, true);
                 // At the start only sounds near a wall are queued; the others wait for Recheck.
                 if (claim.Active && claim.Walls.Near) Batch.Enqueue(claim, sp, underwater, useRoom);
             }
@@ -306,13 +306,13 @@ namespace ElmeLix
 
             // A new sound's send follows its just-computed gain; later calls use the filter's
             // target gain.
-            if (useRoom) Send(claim, ReverbSend(dist, first ? freq : claim.TargetGain));
+            if (useRoom) Send(claim, ReverbSend(dist, first ? gain : claim.TargetGain));
 
             if (Plugin.DebugLog.Value && occ > s_worstOcc)
             {
                 s_worstOcc = occ;
                 s_worst = sfx.name + " " + dist.ToString("F1") + " m, " + occ.ToString("F2") + " walls: gain " +
-                    freq.ToString("F2") + ", low-pass " + low.ToString("F0") + " Hz";
+                    gain.ToString("F2") + ", low-pass " + cutoff.ToString("F0") + " Hz";
             }
         }
 
