@@ -547,8 +547,7 @@ namespace ElmeLix
                 b.LastWall = at;
                 b.Walls += 1;
                 b.Through *= s.First;
-                var here = SpectralPaths.Response(s.Cut);
-                b.ThroughHigh *= here;
+                b.ThroughHigh *= SpectralPaths.Response(s.Cut);
             }
             else if (s.Ground && !b.Terrain)
             {
