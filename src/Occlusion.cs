@@ -541,9 +541,8 @@ namespace ElmeLix
             if (s.Wall)
             {
                 // The gap is measured from the last counted wall, not the last hit. Walls at 2.0,
-                // 2.4 and 2.8 m count as two: 2.4 merges into 2.0, and 2.8 is 0.8 m past it. The
-                // 0.6 here is SameWall's value written out.
-                if (at - b.LastWall < 0.6f) return false;
+                // 2.4 and 2.8 m count as two: 2.4 merges into 2.0, and 2.8 is 0.8 m past it.
+                if (at - b.LastWall < SameWall) return false;
                 b.LastWall = at;
                 b.Walls += 1;
                 b.Through *= s.First;
