@@ -592,7 +592,7 @@ namespace ElmeLix
             // This samples the 15 interior points at sixteenths of the way and skips both ends.
             // Only points where the terrain rises above the line are candidates. The crest is the
             // candidate that gives the longest path over its top.
-            for (int i = 1; i < MaxHits; i++)
+            for (int i = 1; i < 16; i++)
             {
                 Vector3 p = Vector3.Lerp(from, to, i / 16f);
                 float height;
