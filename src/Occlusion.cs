@@ -814,7 +814,7 @@ namespace ElmeLix
             float ax = a.x, ay = a.y, az = a.z;
             float dx = b.x - ax, dy = b.y - ay, dz = b.z - az;
             float d2 = dx * dx + dy * dy + dz * dz;
-            float inverseLength = d2 > 1e-6f ? 1f / d2 : 0f;
+            float inverseD2 = d2 > 1e-6f ? 1f / d2 : 0f;
             float margin2 = margin * margin;
             int from = since + 1, to = WorldGen;
             for (int i = from; i <= to; i++)
@@ -828,11 +828,11 @@ namespace ElmeLix
                 float relZ = q.z - az;
                 // This is the same projection as NearLine, inlined, with the segment terms worked
                 // out once before the loop. A zero-length segment measures from a.
-                float relation = (relX * dx + relY * dy + relZ * dz) * inverseLength;
-                if (relation < 0f) relation = 0f; else if (relation > 1f) relation = 1f;
-                float cx = dx * relation - relX;
-                float cy = dy * relation - relY;
-                float cz = dz * relation - relZ;
+                float t = (relX * dx + relY * dy + relZ * dz) * inverseD2;
+                if (t < 0f) t = 0f; else if (t > 1f) t = 1f;
+                float cx = dx * t - relX;
+                float cy = dy * t - relY;
+                float cz = dz * t - relZ;
                 if (cx * cx + cy * cy + cz * cz <= margin2) return true;
             }
             return false;
