@@ -403,17 +403,17 @@ namespace ElmeLix
         // or it slipped past a built edge that both side copies hit well before it and agree on.
         private static RaycastHit Pick(int i)
         {
-            RaycastHit main = s_hits[i], near = s_hits[Rays + 2 * i], far = s_hits[Rays + 2 * i + 1];
+            RaycastHit main = s_hits[i], side = s_hits[Rays + 2 * i], up = s_hits[Rays + 2 * i + 1];
             // A colliderInstanceID of 0 is a miss. If either side copy missed, the centre stands.
-            if (near.colliderInstanceID == 0 || far.colliderInstanceID == 0) return main;
+            if (side.colliderInstanceID == 0 || up.colliderInstanceID == 0) return main;
             // If both sides hit but the centre missed, the nearer side is taken.
-            if (main.colliderInstanceID == 0) return near.distance <= far.distance ? near : far;
+            if (main.colliderInstanceID == 0) return side.distance <= up.distance ? side : up;
             // Both side hits must be over 0.12 m shorter than the centre and within 0.25 m of each
             // other.
-            if (near.distance + 0.12f < main.distance && far.distance + 0.12f < main.distance
-                    && Mathf.Abs(near.distance - far.distance) < BoundaryAmbientFade
-                    && Solids.Of(near)?.Built == true && Solids.Of(far)?.Built == true)
-                return near.distance <= far.distance ? near : far;
+            if (side.distance + 0.12f < main.distance && up.distance + 0.12f < main.distance
+                    && Mathf.Abs(side.distance - up.distance) < BoundaryAmbientFade
+                    && Solids.Of(side)?.Built == true && Solids.Of(up)?.Built == true)
+                return side.distance <= up.distance ? side : up;
             return main;
         }
 
@@ -1023,9 +1023,9 @@ namespace ElmeLix
                 for (int i = 0; i < Rays; i++)
                 {
                     s_cmds[i] = new RaycastCommand(at, Dirs[i], query, MaxDistance);
-                    Occlusion.Lines(at, at + Dirs[i], out Vector3 left, out Vector3 right);
-                    s_cmds[Rays + 2 * i] = new RaycastCommand(at + left, Dirs[i], query, MaxDistance);
-                    s_cmds[Rays + 2 * i + 1] = new RaycastCommand(at + right, Dirs[i], query, MaxDistance);
+                    Occlusion.Lines(at, at + Dirs[i], out Vector3 side, out Vector3 up);
+                    s_cmds[Rays + 2 * i] = new RaycastCommand(at + side, Dirs[i], query, MaxDistance);
+                    s_cmds[Rays + 2 * i + 1] = new RaycastCommand(at + up, Dirs[i], query, MaxDistance);
                     // Roof probes start 50 m out along the steep ray and cast back toward the
                     // listener. They therefore report the first solid met from above, not the
                     // nearest one.
