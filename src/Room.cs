@@ -29,10 +29,10 @@ namespace ElmeLix
         {
             var idx = new int[Rays];
             count = 0;
-            // Each ray steeper than Smooth gets a compact roof-probe slot; every other ray gets
+            // Each ray steeper than 0.35 gets a compact roof-probe slot; every other ray gets
             // -1. Dirs run from top to bottom, so the slots go to rays 0 to 20 and UpCount is 21.
-            // Measure tests the same y > Smooth, so every roof ray has a slot.
-            for (int i = 0; i < Rays; i++) idx[i] = Dirs[i].y > Smooth ? count++ : -1;
+            // Measure tests the same y > 0.35, so every roof ray has a slot.
+            for (int i = 0; i < Rays; i++) idx[i] = Dirs[i].y > 0.35f ? count++ : -1;
             return idx;
         }
 
@@ -411,7 +411,7 @@ namespace ElmeLix
             // Both side hits must be over 0.12 m shorter than the centre and within 0.25 m of each
             // other.
             if (side.distance + 0.12f < main.distance && up.distance + 0.12f < main.distance
-                    && Mathf.Abs(side.distance - up.distance) < BoundaryAmbientFade
+                    && Mathf.Abs(side.distance - up.distance) < 0.25f
                     && Solids.Of(side)?.Built == true && Solids.Of(up)?.Built == true)
                 return side.distance <= up.distance ? side : up;
             return main;
@@ -456,7 +456,7 @@ namespace ElmeLix
                         groundWeight += weight;
                     }
                 }
-                if (Dirs[i].y > Smooth)
+                if (Dirs[i].y > 0.35f)
                 {
                     roofRays++;
                     // Only steep rays whose centre hit a built solid give a roof value.
@@ -819,7 +819,7 @@ namespace ElmeLix
             {
                 case WearNTear.MaterialType.Stone:
                 case (WearNTear.MaterialType)5: return 0.03f;
-                case WearNTear.MaterialType.Marble: return WaterAbsorb;
+                case WearNTear.MaterialType.Marble: return 0.01f;
                 case WearNTear.MaterialType.Iron: return 0.08f;
                 case (WearNTear.MaterialType)6: return 0.06f;
                 case (WearNTear.MaterialType)7: return 0.013f;
@@ -830,7 +830,7 @@ namespace ElmeLix
 
             if (ground) return -1f;     // depends on the spot, so the caller reads the biome
             if (tree) return 0.05f;
-            return c.gameObject.layer == Solids.StaticSolid ? 0.03f : TreeWeight;
+            return c.gameObject.layer == Solids.StaticSolid ? 0.03f : 0.15f;
         }
 
         [HarmonyPatch(typeof(AudioMan), "Update")]
