@@ -529,24 +529,24 @@ namespace ElmeLix
 
             for (int i = 0; i < Rays; i++)
             {
-                // A ray counts here only if it hit and is not an opening. garden is then the share
+                // A ray counts here only if it hit and is not an opening. blocked is then the share
                 // of it that the hit solid blocks.
-                bool open = Hit[i] && Opening[i] < 0f;
-                var h = open ? Solids.Of(Picked[i]) : null;
-                float garden = open && h != null ? 1f - h.OpenFraction : 0f;
+                bool closedRay = Hit[i] && Opening[i] < 0f;
+                var h = closedRay ? Solids.Of(Picked[i]) : null;
+                float blocked = closedRay && h != null ? 1f - h.OpenFraction : 0f;
                 if (Dirs[i].y > -0.05f)
                 {
                     upward++;
-                    if (open)
+                    if (closedRay)
                     {
-                        float ref_ = (Tree[i] ? TreeWeight : 1f) * garden;
-                        upClosed += ref_;
-                        if (Built[i]) builtUp += ref_; else { openWeight += ref_; altAlphaWork += Alpha[i] * ref_; }
+                        float weight = (Tree[i] ? TreeWeight : 1f) * blocked;
+                        upClosed += weight;
+                        if (Built[i]) builtUp += weight; else { openWeight += weight; altAlphaWork += Alpha[i] * weight; }
                     }
                 }
                 // A closed built ray is its own wall. An opening sealed by a neighbour takes that
                 // neighbour's wall instead.
-                int wallRay = open && Built[i] ? i : SealedBy[i];
+                int wallRay = closedRay && Built[i] ? i : SealedBy[i];
                 if (wallRay >= 0)
                 {
                     var h2 = Solids.Of(Picked[wallRay]);
@@ -556,12 +556,12 @@ namespace ElmeLix
                         walls++;
                     }
                 }
-                gapSum += 1f - garden;
-                if (garden <= 0f) continue;
-                closedWeight += garden;
+                gapSum += 1f - blocked;
+                if (blocked <= 0f) continue;
+                closedWeight += blocked;
                 float d = Dist[i];
-                slantEnergy += d * garden;
-                openDistanceWork += Alpha[i] * garden;
+                slantEnergy += d * blocked;
+                openDistanceWork += Alpha[i] * blocked;
                 if (d < nearest) { third = second; second = nearest; nearest = d; }
                 else if (d < second) { third = second; second = d; }
                 else if (d < third) third = d;
@@ -582,7 +582,7 @@ namespace ElmeLix
             float volume = 0f, surface = 0f;
             for (int i = 0; i < Rays; i++)
             {
-                bool closed_ray = Hit[i] && Opening[i] < 0f;
+                bool closedRay = Hit[i] && Opening[i] < 0f;
                 float reach = Opening[i] >= 0f ? Opening[i] : Hit[i] ? Dist[i] : MaxDistance;
                 float see = 0f;
                 if (Hit[i])
@@ -595,7 +595,7 @@ namespace ElmeLix
                 volume += (1f - see) * reach * reach * reach + see * MaxDistance * MaxDistance * MaxDistance;
                 // A grazing hit stands for more wall than a facing one. The 0.2 floor caps that at
                 // five times.
-                float facing = closed_ray ? Mathf.Max(Facing[i], 0.2f) : 1f;
+                float facing = closedRay ? Mathf.Max(Facing[i], 0.2f) : 1f;
                 surface += (1f - see) * reach * reach / facing + see * MaxDistance * MaxDistance;
             }
             volume *= 0.06544985f;      // 4/3 pi over the ray count
