@@ -420,10 +420,10 @@ namespace ElmeLix
         private static void Measure()
         {
             int upward = 0, roofRays = 0, walls = 0;
-            float openWeight = 0f, altAlphaWork = 0f, builtUp = 0f, closedWeight = 0f;
+            float unbuiltUp = 0f, unbuiltAlpha = 0f, builtUp = 0f, closedWeight = 0f;
             float roofed = 0f, roofGain = 0f, roofLogCut = 0f, roofWeight = 0f;
             float groundSum = 0f, porous = 0f, heightSum = 0f, groundWeight = 0f;
-            float wallSum = 0f, upClosed = 0f, slantEnergy = 0f, openDistanceWork = 0f, gapSum = 0f;
+            float wallSum = 0f, upClosed = 0f, slantSum = 0f, alphaSum = 0f, gapSum = 0f;
             float nearest = MaxDistance, second = MaxDistance, third = MaxDistance;
 
             for (int i = 0; i < Rays; i++)
@@ -541,7 +541,7 @@ namespace ElmeLix
                     {
                         float weight = (Tree[i] ? TreeWeight : 1f) * blocked;
                         upClosed += weight;
-                        if (Built[i]) builtUp += weight; else { openWeight += weight; altAlphaWork += Alpha[i] * weight; }
+                        if (Built[i]) builtUp += weight; else { unbuiltUp += weight; unbuiltAlpha += Alpha[i] * weight; }
                     }
                 }
                 // A closed built ray is its own wall. An opening sealed by a neighbour takes that
@@ -560,8 +560,8 @@ namespace ElmeLix
                 if (blocked <= 0f) continue;
                 closedWeight += blocked;
                 float d = Dist[i];
-                slantEnergy += d * blocked;
-                openDistanceWork += Alpha[i] * blocked;
+                slantSum += d * blocked;
+                alphaSum += Alpha[i] * blocked;
                 if (d < nearest) { third = second; second = nearest; nearest = d; }
                 else if (d < second) { third = second; second = d; }
                 else if (d < third) third = d;
@@ -569,14 +569,14 @@ namespace ElmeLix
             // Only rays above −0.05 count, and a tree hit counts 0.15 of a wall. With no upward
             // rays the result is 0.
             float enclosed = upward > 0 ? upClosed / upward : 0f;
-            float openFraction = upward - upClosed;
-            float alphaOpen = openFraction > 0f ? openFraction / (openFraction + altAlphaWork) : 0f;
-            float closed = openWeight + builtUp > 0f ? enclosed * Mathf.Lerp(1f - alphaOpen, 1f, builtUp / (openWeight + builtUp)) : 0f;
-            float slantMean = closedWeight > 0f ? slantEnergy / closedWeight : MaxDistance;
-            float openAlpha = closedWeight > 0f ? openDistanceWork / closedWeight : 1f;
+            float upOpen = upward - upClosed;
+            float alphaOpen = upOpen > 0f ? upOpen / (upOpen + unbuiltAlpha) : 0f;
+            float closed = unbuiltUp + builtUp > 0f ? enclosed * Mathf.Lerp(1f - alphaOpen, 1f, builtUp / (unbuiltUp + builtUp)) : 0f;
+            float slantMean = closedWeight > 0f ? slantSum / closedWeight : MaxDistance;
+            float openAlpha = closedWeight > 0f ? alphaSum / closedWeight : 1f;
             // Misses and openings count as fully absorbing through gapSum. Example: 32 rays closed
             // at α 0.1 plus 32 gaps give (3.2 + 32) / 64 = 0.55. The floor is the water value.
-            float meanAlpha = Mathf.Max(WaterAbsorb, (openDistanceWork + gapSum) / Rays);
+            float meanAlpha = Mathf.Max(WaterAbsorb, (alphaSum + gapSum) / Rays);
 
             // Volume and surface of the space, each ray standing for its share of the sphere.
             float volume = 0f, surface = 0f;
