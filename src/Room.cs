@@ -650,20 +650,20 @@ namespace ElmeLix
                 if (enclosed >= 0.35f || Enclosure >= 0.35f)
                     SpeedAmbientAtBoundary();
             // Bigger jumps follow faster; opening up again lets the old tail ring out.
-            float quarter = 1f - Mathf.Exp(-Mathf.Abs(enclosedStep) / 0.16f);
-            // quarter is 1 − e^(−|step|/0.16). A step of 0.16 gives 0.63 and no step gives 0, so
+            float stepWeight = 1f - Mathf.Exp(-Mathf.Abs(enclosedStep) / 0.16f);
+            // stepWeight is 1 − e^(−|step|/0.16). A step of 0.16 gives 0.63 and no step gives 0, so
             // the blend stays at Smooth (0.35).
-            float closeFade = Mathf.Lerp(Smooth, enclosedStep < 0f ? 0.88f : 0.7f, quarter);
+            float closeFade = Mathf.Lerp(Smooth, enclosedStep < 0f ? 0.88f : 0.7f, stepWeight);
             // This reads s_current.Decay before s_current is replaced below. Example: a 2 s decay
             // gives 1 − e^(−0.3) ≈ 0.26, so opening out of a long room moves slower than the 0.35
             // base.
             float roll = 1f - Mathf.Exp(-0.6f / Mathf.Max(0.1f, s_current.Decay));    // 0.6 s of tail
             // Closing in blends with closeFade; opening out blends with roll. closeFade, including
             // its 0.88 when opening, still drives Critical and the ground values below.
-            float through = enclosedStep >= 0f ? closeFade : Mathf.Lerp(Smooth, roll, quarter);
+            float blend = enclosedStep >= 0f ? closeFade : Mathf.Lerp(Smooth, roll, stepWeight);
             // The first measurement is taken whole so the zone does not blend up from zeroed
             // values.
-            s_current = s_haveCurrent ? Params.Lerp(s_current, next, through) : next;
+            s_current = s_haveCurrent ? Params.Lerp(s_current, next, blend) : next;
             s_haveCurrent = true;
             Enclosure = enclosed; Closed = closed;
             BuiltRoof = roofRays > 0 ? roofed / roofRays : 0f;
