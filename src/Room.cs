@@ -463,12 +463,12 @@ namespace ElmeLix
                     if (picked != null && picked.Built && UpIndex[i] >= 0)
                     {
                         RaycastHit roof = s_hits[3 * Rays + UpIndex[i]];
-                        var world = roof.colliderInstanceID != 0 ? Solids.Of(roof) : null;
+                        var above = roof.colliderInstanceID != 0 ? Solids.Of(roof) : null;
                         // A missed probe, a non-built hit or the same solid means a single layer
                         // overhead. Otherwise a separate built solid lies above the cover, and
                         // sound passes both: gains multiply and the lower cutoff wins.
-                        bool sameSolid = world == null || !world.Built || world == picked;
-                        Solids.Info overhead = sameSolid ? picked : world;
+                        bool sameSolid = above == null || !above.Built || above == picked;
+                        Solids.Info overhead = sameSolid ? picked : above;
                         float height = sameSolid ? Dist[i] * Dirs[i].y : roof.point.y - s_from.y;
                         float weight = (1f - Mathf.Clamp01(overhead.OpenFraction)) * WeatherAcoustics.RoofImpactWeight(height);
                         roofed += weight;
@@ -549,10 +549,10 @@ namespace ElmeLix
                 int wallRay = closedRay && Built[i] ? i : SealedBy[i];
                 if (wallRay >= 0)
                 {
-                    var h2 = Solids.Of(Picked[wallRay]);
-                    if (h2 != null && h2.Wall)
+                    var wallInfo = Solids.Of(Picked[wallRay]);
+                    if (wallInfo != null && wallInfo.Wall)
                     {
-                        wallSum += h2.First * h2.First;
+                        wallSum += wallInfo.First * wallInfo.First;
                         walls++;
                     }
                 }
