@@ -718,14 +718,14 @@ namespace ElmeLix
                 float dw = (from.y - seaLevel) / -dir.y;
                 if (dw <= max) { point = from + dir * dw; normal = Vector3.up; dist = dw; alpha = WaterAbsorb; tree = false; return true; }
             }
-            var h2 = Solids.Of(h);
+            var info = Solids.Of(h);
             // A miss reports max distance and α 1, so open sky absorbs everything, and it returns
             // false.
-            if (h2 == null) { point = default; normal = Vector3.up; dist = max; alpha = 1f; tree = false; return false; }
-            point = h.point; normal = h.normal; dist = h.distance; tree = h2.Tree;
+            if (info == null) { point = default; normal = Vector3.up; dist = max; alpha = 1f; tree = false; return false; }
+            point = h.point; normal = h.normal; dist = h.distance; tree = info.Tree;
             // An Absorb below 0 asks for the ground under the hit. A solid with no heightmap falls
             // back to class 3.
-            alpha = h2.Absorb >= 0f ? h2.Absorb : (h2.Hm != null ? GroundAt(h2.Hm, h.point) : GroundClass[3]);
+            alpha = info.Absorb >= 0f ? info.Absorb : (info.Hm != null ? GroundAt(info.Hm, h.point) : GroundClass[3]);
             return true;
         }
 
