@@ -123,7 +123,7 @@ namespace ElmeLix
 
         private static Params s_current, s_applied;
         private static bool s_haveCurrent, s_haveApplied;
-        private static bool s_haveCast, s_restoreComplete, s_environmentSelected;
+        private static bool s_haveCast, s_restoreComplete, s_wet;
         private static Vector3 s_lastCastPosition;
 
         internal static float Enclosure, Closed, BuiltRoof, WallBed;
@@ -327,7 +327,7 @@ namespace ElmeLix
             Ambience.Reset();
             s_roomDirty = true;
             s_haveCast = false;
-            s_environmentSelected = false;
+            s_wet = false;
             Enclosure = 0f; Closed = 0f; BuiltRoof = 0f; WallBed = 0f;
             GroundSoftness = 0.5f; GroundReceiverHeight = 1.5f; GroundPorous = 1f;
             Portals.List.Clear();
@@ -968,9 +968,9 @@ namespace ElmeLix
                 EnvSetup env = EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment() : null;
                 bool wet = env != null && env.m_isWet && env.m_ambientLoop != null;
                 // A change in the wet environment forces a recast.
-                if (wet != s_environmentSelected)
+                if (wet != s_wet)
                 {
-                    s_environmentSelected = wet;
+                    s_wet = wet;
                     s_roomDirty = true;
                 }
                 AudioListener listener = audioMan.GetActiveAudioListener();
