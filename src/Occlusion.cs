@@ -293,7 +293,7 @@ namespace ElmeLix
                 Vector3 dir = sp - ear.position;
                 // Within 1 cm of the ear the direction falls back to forward instead of
                 // normalizing a near-zero vector.
-                claim.SetDirection(dir.sqrMagnitude > 1e-4f ? (Vector3)(ear.InverseTransformDirection(dir.normalized)) : Vector3.forward);
+                claim.SetDirection(dir.sqrMagnitude > 1e-4f ? ear.InverseTransformDirection(dir.normalized) : Vector3.forward);
             }
             else if (claim.BaseSpread >= 0f)
             {
