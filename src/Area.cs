@@ -118,13 +118,13 @@ namespace ElmeLix
                 {
                     // A fire sound prefers the nearest light, even an inactive one.
                     Light hotLight = null;
-                    float bestLight = float.MaxValue;
+                    float bestSqr = float.MaxValue;
                     foreach (Light candidate in owner.GetComponentsInChildren<Light>(true))
                     {
                         Vector3 d = candidate.transform.position - sound.position;
                         float dSqr = d.sqrMagnitude;
-                        if (dSqr >= bestLight) continue;
-                        bestLight = dSqr;
+                        if (dSqr >= bestSqr) continue;
+                        bestSqr = dSqr;
                         hotLight = candidate;
                     }
                     if (hotLight != null)
@@ -134,9 +134,9 @@ namespace ElmeLix
                     }
                 }
                 // Otherwise the sound moves to the centre of the owner's colliders.
-                Vector3 tipCenter;
+                Vector3 center;
                 // If the owner has no valid shape, the sound stays at the origin.
-                if (CenterOf(owner, out tipCenter)) sound.position = tipCenter;
+                if (CenterOf(owner, out center)) sound.position = center;
                 return;
             }
             // Only active, enabled lights count here; with none, the sound is left where it is.
