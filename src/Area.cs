@@ -312,9 +312,8 @@ namespace ElmeLix
             {
                 // Other colliders contribute their world bounds, mapped onto
                 // the owner's local axes.
-                Bounds wb = c.bounds;
                 // With no collider transform, the corners are taken as world points.
-                AddCorners(owner, null, wb, ref combined, ref have);
+                AddCorners(owner, null, c.bounds, ref combined, ref have);
                 return;
             }
             AddCorners(owner, t, local, ref combined, ref have);
