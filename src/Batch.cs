@@ -384,10 +384,10 @@ namespace ElmeLix
         {
             for (int h=0; h<MaxHits; h++)
             {
-                Solids.Info i = Solids.Of(s_hits[cmd * MaxHits + h]);
+                Solids.Info info = Solids.Of(s_hits[cmd * MaxHits + h]);
                 // A hit without solid info counts as open.
-                if (i == null) return true;
-                if (Occlusion.Counts(i, to) >= 1.0f) return false;
+                if (info == null) return true;
+                if (Occlusion.Counts(info, to) >= 1.0f) return false;
             }
             // If all 16 hit slots are used without finding an open end or a blocking solid, the
             // ray counts as blocked.
@@ -408,7 +408,7 @@ namespace ElmeLix
             int cmd, Vector3 to, ref Occlusion.Block b, out float gain, out float cutoff, out float coverage)
         {
             Occlusion.Block center = b, left = b, right = b;
-            float trueDistance = Ray(cmds, hits, cmd, to, ref center);
+            float centerDistance = Ray(cmds, hits, cmd, to, ref center);
             float leftDistance = Ray(cmds, hits, cmd + 1, to, ref left);
             float rightDistance = Ray(cmds, hits, cmd + 2, to, ref right);
             Occlusion.Wall(center, out float centerGain, out float centerCutoff);
@@ -426,7 +426,7 @@ namespace ElmeLix
             // blockage still carries its wall details.
             b = centerBlocked ? center : leftBlocked ? left : rightBlocked ? right : center;
             // Center weighted twice the sides. For example, 2, 1 and 3 m give 1 + 1 = 2 m.
-            return 0.50f * trueDistance + 0.25f * (leftDistance + rightDistance);
+            return 0.50f * centerDistance + 0.25f * (leftDistance + rightDistance);
         }
 
         internal static float PortalTransfer(Vector3 ear, Vector3 source, Portals.Portal portal,
@@ -538,8 +538,8 @@ namespace ElmeLix
                 {
                     Occlusion.Block b = Occlusion.Block.Clear;
                     DirectWalls(3 * p, s_entrancePoints[p], ref b,
-                        out s_entranceGain[p], out s_entranceCutoff[p], out float ignored);
-                    if (ignored > 0f) s_entranceObstructed++;
+                        out s_entranceGain[p], out s_entranceCutoff[p], out float entranceCoverage);
+                    if (entranceCoverage > 0f) s_entranceObstructed++;
                 }
             }
             while (s_applied < s_flightCount)
