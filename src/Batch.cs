@@ -676,29 +676,29 @@ namespace ElmeLix
                     // Skipped edges still advance cmd by 6 in the loop header, keeping later
                     // command indices aligned.
                     if (!oc || !blocked || analyticAvailable) continue;
-                    Vector3 e2 = s_edges[s_applied * 8 + n];
+                    Vector3 edge = s_edges[s_applied * 8 + n];
                     Occlusion.Block a = Occlusion.Block.Clear, b2 = Occlusion.Block.Clear;
                     // Round is shared state and must be reset before any other DirectWalls call.
-                    Occlusion.Round = true; Occlusion.RoundAt = e2;
-                    DirectWalls(cmd, e2, ref a, out float gA, out float cA, out float coverA);
+                    Occlusion.Round = true; Occlusion.RoundAt = edge;
+                    DirectWalls(cmd, edge, ref a, out float gA, out float cA, out float coverA);
                     DirectWalls(cmd + 3, r.To, ref b2, out float gB, out float cB, out float coverB);
                     Occlusion.Round = false;
-                    Diffraction.Round(r.Listener, e2, r.To, out float dg, out float dc);
+                    Diffraction.Round(r.Listener, edge, r.To, out float dg, out float dc);
                     SpectralPaths.Cascade(gA, cA, gB, cB, out gA, out cA);
                     SpectralPaths.Cascade(gA, cA, dg, dc, out gA, out cA);
-                    gA *= Corners.LengthGain(r.Listener, e2, r.To) *
+                    gA *= Corners.LengthGain(r.Listener, edge, r.To) *
                         ThreeRayTransmission.IndirectAmplitude(coverage);
                     if (gA > 1e-6f)
                     {
                         float power = gA * gA;
                         edgePower += power;
                         edgeHigh += SpectralPaths.HighEnergy(gA, cA);
-                        edgeSum += power * e2;
+                        edgeSum += power * edge;
                         edgeCount++;
                         if (coverA > 0f || coverB > 0f) edgesClear = false;
                     }
                     if (gA > bestGain)
-                    { bestGain = gA; bestCut = cA; bestPoint = e2; bestKind = 2; bestEdgeClear = coverA <= 0f && coverB <= 0f; }
+                    { bestGain = gA; bestCut = cA; bestPoint = edge; bestKind = 2; bestEdgeClear = coverA <= 0f && coverB <= 0f; }
                 }
                 // Edges are combined only when no opening contributed. The edge point is the
                 // power-weighted average of the edges.
