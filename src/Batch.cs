@@ -179,15 +179,15 @@ namespace ElmeLix
             if (s_flightCount > 0 && !Apply()) return;
             if (Queue.Count == 0) return;
             // Opening routes always use the first four openings in Portals.List.
-            int candidate = Tidy(); int termsPerSound = Mathf.Min(4, Portals.List.Count);
+            int candidates = Tidy(); int termsPerSound = Mathf.Min(4, Portals.List.Count);
             int rays = 0, flying = 0, probeLeft = ProbeBudget;
-            for (int i = 0; i < candidate; i++)
+            for (int i = 0; i < candidates; i++)
             {
                 // At least one request always flies, so a slow frame still makes progress. The
                 // remainder waits in Later.
                 if (flying > 0 && Frame.Over)
                 {
-                    for (; i < candidate; i++) Later.Add(Queue[s_order[i]]);
+                    for (; i < candidates; i++) Later.Add(Queue[s_order[i]]);
                     break;
                 }
                 Req r = Queue[s_order[i]];
@@ -463,9 +463,9 @@ namespace ElmeLix
             // actually hit. It is restored afterwards.
             bool inheritedTerrain = b.Terrain;
             b.Terrain = false;
-            int N = RayJobs.ReadHits(hits, cmd, MaxHits, Line); Vector3 from = cmds[cmd].from;
+            int hitCount = RayJobs.ReadHits(hits, cmd, MaxHits, Line); Vector3 from = cmds[cmd].from;
             // The last flag is set when the hit list may be truncated.
-            float distance = Occlusion.Along(Line, N, from, to, ref b, N >= MaxHits);
+            float distance = Occlusion.Along(Line, hitCount, from, to, ref b, hitCount >= MaxHits);
             if (b.Terrain) Occlusion.Ridge(from, to, ref b);
             b.Terrain |= inheritedTerrain;
             return distance;
