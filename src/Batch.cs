@@ -224,14 +224,14 @@ namespace ElmeLix
                         int k = Corners.Probes(listener, w.NearAt, r.To, w.NearGain);
                         // Edges already published for the same wall are reused. Otherwise four
                         // directional probes are queued and fly in a later batch.
-                        if (!SharedEdges.TryCopy(f.Records[near], w.NearAt, w.NearN, k*0.2f))
+                        if (!SharedEdges.TryCopy(f.Records[near], w.NearAt, w.NearN, k*Corners.Spacing))
                             { StartProbes(f, r, near, w.NearAt, w.NearN, k); r.Started = true; }
                     }
                     if (w.Far && far < 0)
                     {
                         far = near == 0 ? 1 : 0;
                         int k = Corners.Probes(listener, w.FarAt, r.To, w.FarGain);
-                        if (!SharedEdges.TryCopy(f.Records[far], w.FarAt, w.FarN, k*0.2f))
+                        if (!SharedEdges.TryCopy(f.Records[far], w.FarAt, w.FarN, k*Corners.Spacing))
                             { StartProbes(f, r, far, w.FarAt, w.FarN, k); r.Started = true; }
                     }
                     // Grows s_edges before this slot's edges are written at myIndex * 8.
@@ -328,7 +328,7 @@ namespace ElmeLix
 
         static void StartProbes(AcousticFilter f, Req check, int slot, Vector3 at, Vector3 n, int k)
         {
-            Corners.Record r = f.Records[slot]; r.Valid = true; r.At = at; r.N = n; r.Span = k * 0.2f;
+            Corners.Record r = f.Records[slot]; r.Valid = true; r.At = at; r.N = n; r.Span = k * Corners.Spacing;
             r.Gen = Occlusion.WorldGen; r.Version++;
             r.Pending = 4; r.StartedAt = Time.time;
             for (int i=0;i<4;i++)
@@ -508,7 +508,7 @@ namespace ElmeLix
             if (r.Gen == Occlusion.WorldGen) return false;
             float radius = 6.1f;
             if (r.Probe)
-                return Occlusion.ChangedNear(r.Gen, r.At, r.At, r.K * 0.2f + 0.6f);
+                return Occlusion.ChangedNear(r.Gen, r.At, r.At, r.K * Corners.Spacing + 0.6f);
             // The 6.1 m radius matches the one GeometryChanged uses to pick affected sounds.
             if (Occlusion.ChangedNear(r.Gen, r.Listener, r.To, radius)) return true;
             for (int i = 0; i < r.Routes; i++)
