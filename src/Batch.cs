@@ -243,7 +243,7 @@ namespace ElmeLix
                         Corners.Record rec = f.Records[slot];
                         // At most 4 edges per record and 2 records, which stays within the 8-entry
                         // stride.
-                        for (int d=0; d<4; d++) if (rec.Has[d]) s_edges[myIndex*8 + r.EdgeN++] = rec.Edges[d];
+                        for (int d=0; d<Corners.Dirs; d++) if (rec.Has[d]) s_edges[myIndex*8 + r.EdgeN++] = rec.Edges[d];
                         if (rec.Pending > 0 && Time.time - rec.StartedAt < 1f) r.Waiting = true;
                     }
                 }
@@ -330,8 +330,8 @@ namespace ElmeLix
         {
             Corners.Record r = f.Records[slot]; r.Valid = true; r.At = at; r.N = n; r.Span = k * Corners.Spacing;
             r.Gen = Occlusion.WorldGen; r.Version++;
-            r.Pending = 4; r.StartedAt = Time.time;
-            for (int i=0;i<4;i++)
+            r.Pending = Corners.Dirs; r.StartedAt = Time.time;
+            for (int i=0;i<Corners.Dirs;i++)
             {
                 r.Has[i] = false;
                 Later.Add(new Req { F=f, To=check.To, Under=check.Under, Reverb=check.Reverb,
