@@ -173,7 +173,7 @@ namespace ElmeLix
             }
             // The lean's target is strength times 0.6, so it never exceeds 0.6. It moves at one
             // unit per second, and fades to nothing as the listener goes inside.
-            s_windLean = Mathf.MoveTowards(s_windLean, strength * OpeningGrace, dt);
+            s_windLean = Mathf.MoveTowards(s_windLean, strength * 0.6f, dt);
 
             AudioSource wind = WindLoop(man);
             if (wind == null) return;
@@ -217,9 +217,9 @@ namespace ElmeLix
                 forward.y = 0f;
                 float facing = forward.sqrMagnitude > 0.0001f ? Vector3.Dot(forward.normalized, windFrom) : 0f;
                 float side = Mathf.Abs(Vector3.Dot(listener.right, windFrom));
-                // Lean divided by OpeningGrace runs 0..1. At full lean, wind squarely from the
+                // Lean divided by 0.6 runs 0..1. At full lean, wind squarely from the
                 // side adds 2 dB, and wind from straight behind takes 3 dB off.
-                db += (2f * side - 3f * Mathf.Max(0f, -facing)) * (s_windLean / OpeningGrace);
+                db += (2f * side - 3f * Mathf.Max(0f, -facing)) * (s_windLean / 0.6f);
             }
             // dB to linear: +4 dB is about 1.58, -4 dB about 0.63, and 0 dB is exactly 1.
             s_windModulation = Mathf.Pow(10f, db / 20f);
