@@ -361,15 +361,15 @@ namespace ElmeLix
             // Runs backwards so RemoveAt doesn't skip the next entry.
             for (int q = RandomAmbients.Count - 1; q >= 0; q--)
             {
-                AcousticFilter r = RandomAmbients[q];
-                if (r == null || r.Source == null)
+                AcousticFilter ambient = RandomAmbients[q];
+                if (ambient == null || ambient.Source == null)
                 {
                     RandomAmbients.RemoveAt(q);
                 }
                 else
                 {
-                    r.Set(s_gain, s_cutoff, false);
-                    Need(r);
+                    ambient.Set(s_gain, s_cutoff, false);
+                    Need(ambient);
                 }
             }
 
@@ -382,9 +382,9 @@ namespace ElmeLix
             float best2 = -1f;
             for (int i = 0; i < Portals.List.Count; i++)
             {
-                Portals.Portal r = Portals.List[i];
-                float dist = (r.Point - listener).magnitude;
-                float gain = WeatherAcoustics.OpeningGain(r.Share, r.Radius, dist);
+                Portals.Portal portal = Portals.List[i];
+                float dist = (portal.Point - listener).magnitude;
+                float gain = WeatherAcoustics.OpeningGain(portal.Share, portal.Radius, dist);
                 // A single pass keeps the two best. Both start at -1, so any gain of zero or more
                 // is taken. Example: gains 0.3, 0.8, 0.5 give use = 1 and use2 = 2.
                 if (gain > best)
