@@ -415,7 +415,7 @@ namespace ElmeLix
                 Portals.Portal picked = Portals.List[choice];
                 Vector3 at = picked.Point + picked.Dir * OutsideBy;
 
-                int i = -1;
+                int slot = -1;
                 float bestScore = float.MaxValue;
                 for (int s = 0; s < Slots; s++)
                 {
@@ -432,10 +432,10 @@ namespace ElmeLix
                     if (score < bestScore)
                     {
                         bestScore = score;
-                        i = s;
+                        slot = s;
                     }
                 }
-                if (i < 0)
+                if (slot < 0)
                 {
                     for (int s = 0; s < Slots; s++)
                     {
@@ -443,31 +443,31 @@ namespace ElmeLix
                         // Placed makes the copy jump straight to the new point instead of gliding
                         // from the old one.
                         if (Used[s] || Sounding(s)) continue;
-                        i = s;
+                        slot = s;
                         Placed[s] = false;
                         break;
                     }
                 }
                 // All four slots are taken or still sounding, so this opening gets no copy until
                 // the next measure.
-                if (i < 0) continue;
+                if (slot < 0) continue;
 
-                Used[i] = true;
-                LastSeen[i] = Time.time;
-                LastWorldGen[i] = Occlusion.WorldGen;
+                Used[slot] = true;
+                LastSeen[slot] = Time.time;
+                LastWorldGen[slot] = Occlusion.WorldGen;
                 // A reused slot moves halfway to the new point each measure, which glides the copy
                 // between nearby openings.
-                At[i] = Placed[i] ? Vector3.Lerp(At[i], at, 0.5f) : at;
-                Dir[i] = picked.Dir;
-                Placed[i] = true;
+                At[slot] = Placed[slot] ? Vector3.Lerp(At[slot], at, 0.5f) : at;
+                Dir[slot] = picked.Dir;
+                Placed[slot] = true;
 
-                float kw = WeatherAcoustics.OpeningGain(picked.Share, picked.Radius, (At[i] - listener).magnitude);
-                float opWidth = Area.WidthAt(picked.Radius, (At[i] - listener).magnitude);
+                float kw = WeatherAcoustics.OpeningGain(picked.Share, picked.Radius, (At[slot] - listener).magnitude);
+                float opWidth = Area.WidthAt(picked.Radius, (At[slot] - listener).magnitude);
                 float inside = s_inside;
                 // Rain isn't copied: it has its own field and roof path.
-                Play(i, 0, loop, rainy ? 0f : kw * inside, opWidth, listener);
-                Play(i, 1, wind, kw * s_inside, opWidth, listener);
-                Copy c = Copies[i, 0];
+                Play(slot, 0, loop, rainy ? 0f : kw * inside, opWidth, listener);
+                Play(slot, 1, wind, kw * s_inside, opWidth, listener);
+                Copy c = Copies[slot, 0];
                 // Levels add as power: copies at 0.6 and 0.8 give 0.36 + 0.64 = 1, so the opening
                 // mix becomes 1 and the bed's share at 1 - mix is fully handed over.
                 if (c != null && c.Target > 0f) mix += c.Target * c.Target;
@@ -670,10 +670,10 @@ namespace ElmeLix
         /// Plays the copy of a game source at an opening slot, at the level given; a level of
         /// zero, or a silent game source, lets the copy fade out.
         /// </summary>
-        private static void Play(int o, int which, AudioSource game, float level, float width,
+        private static void Play(int slot, int which, AudioSource game, float level, float width,
             Vector3 listener)
         {
-            Copy c = Copies[o, which];
+            Copy c = Copies[slot, which];
             if (level <= .001f || game == null || game.clip == null || !game.isPlaying || game.volume <= .0001f)
             {
                 // A zero target lets Fade bring the copy down and stop it, and Sounding then frees
@@ -683,7 +683,7 @@ namespace ElmeLix
             }
             if (c == null || c.Src == null)
             {
-                Copies[o, which] = c = Make(o, which);
+                Copies[slot, which] = c = Make(slot, which);
             }
             AudioSource s = c.Src;
             // When the game's clip changes, the copy restarts on it, in step with the game's.
@@ -700,7 +700,7 @@ namespace ElmeLix
                 c.Level = 0f;
                 s.Play();
             }
-            s.transform.position = At[o];
+            s.transform.position = At[slot];
             s.pitch = game.pitch;
             c.Game = game;
             c.Target = level;
@@ -720,7 +720,7 @@ namespace ElmeLix
                 s.spread = width * 180f;
             }
             f.Hrtf = needHeadModel;
-            Budget.Note(f, (At[o] - listener).magnitude);
+            Budget.Note(f, (At[slot] - listener).magnitude);
         }
 
         /// <summary>Chases each copy's level to its target, and gives the wind copies the wind's
@@ -750,7 +750,7 @@ namespace ElmeLix
             }
         }
 
-        private static Copy Make(int o, int which)
+        private static Copy Make(int slot, int which)
         {
             if (s_root == null)
             {
@@ -758,7 +758,7 @@ namespace ElmeLix
                 // The copies outlive scene loads and are reused. Reset only stops them.
                 UnityEngine.Object.DontDestroyOnLoad(s_root);
             }
-            GameObject go = new GameObject("outside_" + (which == 0 ? "ambience_" : "wind_") + o);
+            GameObject go = new GameObject("outside_" + (which == 0 ? "ambience_" : "wind_") + slot);
             go.transform.SetParent(s_root.transform, false);
             AudioSource s = go.AddComponent<AudioSource>();
             s.loop = true;
