@@ -461,12 +461,11 @@ namespace ElmeLix
                 Dir[slot] = picked.Dir;
                 Placed[slot] = true;
 
-                float kw = WeatherAcoustics.OpeningGain(picked.Share, picked.Radius, (At[slot] - listener).magnitude);
+                float openingGain = WeatherAcoustics.OpeningGain(picked.Share, picked.Radius, (At[slot] - listener).magnitude);
                 float opWidth = Area.WidthAt(picked.Radius, (At[slot] - listener).magnitude);
-                float inside = s_inside;
                 // Rain isn't copied: it has its own field and roof path.
-                Play(slot, 0, loop, rainy ? 0f : kw * inside, opWidth, listener);
-                Play(slot, 1, wind, kw * s_inside, opWidth, listener);
+                Play(slot, 0, loop, rainy ? 0f : openingGain * s_inside, opWidth, listener);
+                Play(slot, 1, wind, openingGain * s_inside, opWidth, listener);
                 Copy c = Copies[slot, 0];
                 // Levels add as power: copies at 0.6 and 0.8 give 0.36 + 0.64 = 1, so the opening
                 // mix becomes 1 and the bed's share at 1 - mix is fully handed over.
