@@ -775,8 +775,7 @@ namespace ElmeLix
             s.priority = 16;
             AcousticFilter f = go.AddComponent<AcousticFilter>();
             f.Kind = AcousticFilter.Kinds.Outside;
-            Copy c = new Copy { Src = s, F = f };
-            return c;
+            return new Copy { Src = s, F = f };
         }
 
         /// <summary>
