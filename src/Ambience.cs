@@ -578,11 +578,11 @@ namespace ElmeLix
             if (env != null && env.m_isWet && env.m_ambientLoop != null) s_lastRainClip = env.m_ambientLoop;
             bool rainy = s_lastRainClip != null && ambient != null && ambient.clip == s_lastRainClip;
 
-            float exposure = Mathf.Min(1f, strength);
-            float gainOpen = Mathf.Lerp(1f, Mathf.Lerp(0.25f, 1f, s_exposure), exposure);
+            float occlusion = Mathf.Min(1f, strength);
+            float gainOpen = Mathf.Lerp(1f, Mathf.Lerp(0.25f, 1f, s_exposure), occlusion);
             // At full strength the wind's low-pass runs from 800 Hz when sheltered to 22000 Hz
             // when fully exposed.
-            float cutOpen = AcousticMath.LogLerp(22000f, Mathf.Lerp(800f, 22000f, s_exposure), exposure);
+            float cutOpen = AcousticMath.LogLerp(22000f, Mathf.Lerp(800f, 22000f, s_exposure), occlusion);
             bool hasField = rainy && EnvironmentalField.Ready;
             if (rainy)
             {
