@@ -402,8 +402,8 @@ namespace ElmeLix
             // The crossing must lie strictly between listener and source.
             if (fraction <= 0f || fraction >= 1f) return false;
 
-            FresnelEdge.PathDistances(d.magnitude, fraction, out float a, out float bDistance);
-            if (a <= 0.001f || bDistance <= 0.001f) return false;
+            FresnelEdge.PathDistances(d.magnitude, fraction, out float d1, out float d2);
+            if (d1 <= 0.001f || d2 <= 0.001f) return false;
 
             Vector3 edge = wall.Edges[owner];
             float along = Vector3.Dot(listener + d * fraction - edge, Corners.Dir(wall.N, owner));
@@ -411,7 +411,7 @@ namespace ElmeLix
             // the record covers.
             if (Mathf.Abs(along) > wall.Span + 0.2f) return false;
 
-            FresnelEdge.Transfer(along, a, bDistance, f.EdgeWallGain, f.EdgeWallCutoff,
+            FresnelEdge.Transfer(along, d1, d2, f.EdgeWallGain, f.EdgeWallCutoff,
                 out float signal, out float cutoff, out float lengths);
             Underwater.Apply(ref signal, ref cutoff, f.UnderAmount);
 
@@ -751,7 +751,7 @@ namespace ElmeLix
             across = across.sqrMagnitude > 1e-6f ? across.normalized : Vector3.right;
             float spread = Mathf.Abs(b.extents.x * across.x) + Mathf.Abs(b.extents.z * across.z);
             float off = Vector3.Dot(b.center - p, across);
-            float fresnel = Mathf.Sqrt(len2);
+            float direct = Mathf.Sqrt(len2);
             float pathLow = 0f, pathMid = 0f;
             // Three paths, over the top and round either side, with their energies summed rather
             // than averaged.
@@ -760,7 +760,7 @@ namespace ElmeLix
                 Vector3 top = i == 0
                     ? new Vector3(p.x, Mathf.Max(p.y, b.max.y), p.z)
                     : p + across * (i == 1 ? off + spread : off - spread);
-                float delta = Mathf.Max(0f, (top - listener).magnitude + (sound - top).magnitude - fresnel);
+                float delta = Mathf.Max(0f, (top - listener).magnitude + (sound - top).magnitude - direct);
                 float lowLoss = Loss(delta, 125f), midLoss = Loss(delta, 2000f);
                 pathLow += Mathf.Pow(10f, -lowLoss / 10f);
                 pathMid += Mathf.Pow(10f, -midLoss / 10f);
@@ -793,8 +793,8 @@ namespace ElmeLix
             if (sideDir.sqrMagnitude < 0.25f) sideDir = Vector3.Cross(facing, Vector3.right);
             sideDir.Normalize();
             Vector3 tip = middle + sideDir * radius;
-            float fresnel = rel.magnitude;
-            float delta = Mathf.Max(0f, (tip - listener).magnitude + (sound - tip).magnitude - fresnel);
+            float direct = rel.magnitude;
+            float delta = Mathf.Max(0f, (tip - listener).magnitude + (sound - tip).magnitude - direct);
             // Lit needs the source beyond the hole's plane and the crossing inside the radius.
             bool lit = depth > 1e-4f && middleDepth < depth && offset <= radius;
             float lowLoss = lit ? Lit(delta, 125f) : Loss(delta, 125f);
