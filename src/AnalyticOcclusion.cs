@@ -83,11 +83,11 @@ namespace ElmeLix
             Vector3 az = box.transform.TransformDirection(Vector3.forward);
 
             // The face with the largest area projected along the ray is the screen.
-            float ary = Mathf.Abs(Vector3.Dot(ray,ax))*wy*wz;
-            float arx = Mathf.Abs(Vector3.Dot(ray,ay))*wx*wz;
-            float arz = Mathf.Abs(Vector3.Dot(ray,az))*wx*wy;
+            float areaX = Mathf.Abs(Vector3.Dot(ray,ax))*wy*wz;
+            float areaY = Mathf.Abs(Vector3.Dot(ray,ay))*wx*wz;
+            float areaZ = Mathf.Abs(Vector3.Dot(ray,az))*wx*wy;
             // Ties go to the lower axis.
-            int normalAxis = ary >= arx && ary >= arz ? 0 : arx >= arz ? 1 : 2;
+            int normalAxis = areaX >= areaY && areaX >= areaZ ? 0 : areaY >= areaZ ? 1 : 2;
             int a = (normalAxis + 1) % 3, b = (normalAxis + 2) % 3;
             Vector3 normal = normalAxis == 0 ? ax : normalAxis == 1 ? ay : az;
             float facing = Vector3.Dot(toSource, normal);
@@ -107,15 +107,15 @@ namespace ElmeLix
             // By similar triangles, the source disk seen from the listener has radius radius*t on
             // the screen. Radius 2 with the wall halfway gives 1. Dividing by each axis scale
             // gives local units, so non-uniform scale is handled per axis.
-            float rippleSpan = radius*t;
-            float rippleA = rippleSpan / Mathf.Max(1e-5f, scaleA);
-            float rippleB = rippleSpan / Mathf.Max(1e-5f, scaleB);
-            if(rippleA <= 1e-5f || rippleB <= 1e-5f) return false;
+            float screenRadius = radius*t;
+            float radiusA = screenRadius / Mathf.Max(1e-5f, scaleA);
+            float radiusB = screenRadius / Mathf.Max(1e-5f, scaleB);
+            if(radiusA <= 1e-5f || radiusB <= 1e-5f) return false;
             float halfA = Component(size,a)*.5f, halfB = Component(size,b)*.5f;
             float ha = Component(hit,a), hb = Component(hit,b);
             // Bounds are normalised by the disk radius so DiskRectangle works on the unit disk.
-            covered = DiskRectangle((-halfA-ha)/rippleA,(-halfB-hb)/rippleB,
-                                    ( halfA-ha)/rippleA,( halfB-hb)/rippleB);
+            covered = DiskRectangle((-halfA-ha)/radiusA,(-halfB-hb)/radiusB,
+                                    ( halfA-ha)/radiusA,( halfB-hb)/radiusB);
             // Signed distance to the finite face: negative points are over it.
             float dA = (halfA - Mathf.Abs(ha))*scaleA;
             // dA and dB are margins inside the face in world units. They are negative when the hit
@@ -460,10 +460,10 @@ namespace ElmeLix
 
             float wx = Mathf.Abs(s.Size.x * s.Scale.x), wy = Mathf.Abs(s.Size.y * s.Scale.y);
             float wz = Mathf.Abs(s.Size.z * s.Scale.z);
-            float ary = Mathf.Abs(Vector3.Dot(ray, ax)) * wy * wz;
-            float arx = Mathf.Abs(Vector3.Dot(ray, ay)) * wx * wz;
-            float arz = Mathf.Abs(Vector3.Dot(ray, az)) * wx * wy;
-            int normalAxis = ary >= arx && ary >= arz ? 0 : arx >= arz ? 1 : 2;
+            float areaX = Mathf.Abs(Vector3.Dot(ray, ax)) * wy * wz;
+            float areaY = Mathf.Abs(Vector3.Dot(ray, ay)) * wx * wz;
+            float areaZ = Mathf.Abs(Vector3.Dot(ray, az)) * wx * wy;
+            int normalAxis = areaX >= areaY && areaX >= areaZ ? 0 : areaY >= areaZ ? 1 : 2;
             int a = (normalAxis + 1) % 3, b = (normalAxis + 2) % 3;
             Vector3 normal = normalAxis == 0 ? ax : normalAxis == 1 ? ay : az;
             float facing = Vector3.Dot(to, normal);
@@ -475,14 +475,14 @@ namespace ElmeLix
 
             Vector3 hit = s.Inverse.MultiplyPoint3x4(s.Listener + to * t) - s.Center;
             float scaleA = Mathf.Abs(s.Scale[a]), scaleB = Mathf.Abs(s.Scale[b]);
-            float rippleSpan = s.Radius * t;
-            float rippleA = rippleSpan / Mathf.Max(1e-5f, scaleA);
-            float rippleB = rippleSpan / Mathf.Max(1e-5f, scaleB);
-            if(rippleA <= 1e-5f || rippleB <= 1e-5f) { f.Valid = false; return f; }
+            float screenRadius = s.Radius * t;
+            float radiusA = screenRadius / Mathf.Max(1e-5f, scaleA);
+            float radiusB = screenRadius / Mathf.Max(1e-5f, scaleB);
+            if(radiusA <= 1e-5f || radiusB <= 1e-5f) { f.Valid = false; return f; }
             float halfA = s.Size[a]*.5f, halfB = s.Size[b]*.5f;
             float ha = hit[a], hb = hit[b];
-            float covered = AnalyticOcclusion.DiskRectangle((-halfA - ha) / rippleA, (-halfB - hb) / rippleB,
-                (halfA - ha) / rippleA, (halfB - hb) / rippleB);
+            float covered = AnalyticOcclusion.DiskRectangle((-halfA - ha) / radiusA, (-halfB - hb) / radiusB,
+                (halfA - ha) / radiusA, (halfB - hb) / radiusB);
             float dA = (halfA - Mathf.Abs(ha)) * scaleA, dB = (halfB - Mathf.Abs(hb)) * scaleB;
             float clearance = dA >= 0 && dB >= 0 ? -Mathf.Min(dA, dB)
                 : Mathf.Sqrt(Mathf.Max(0,-dA) * Mathf.Max(0,-dA) + Mathf.Max(0,-dB) * Mathf.Max(0,-dB));
