@@ -449,10 +449,10 @@ namespace ElmeLix
         /// </summary>
         private static Output Compute(Input s)
         {
-            var f = new Output { Edge = s.Source, Low = 1f, High = 1f };
+            var result = new Output { Edge = s.Source, Low = 1f, High = 1f };
             Vector3 to = s.Source - s.Listener;
             float distance = to.magnitude;
-            if(distance <= 1e-5f || s.Radius <= 0) return f;
+            if(distance <= 1e-5f || s.Radius <= 0) return result;
             Vector3 ray = to / distance;
             Vector3 ax = s.Rotation * Vector3.right;
             Vector3 ay = s.Rotation * Vector3.up;
@@ -467,18 +467,18 @@ namespace ElmeLix
             int a = (normalAxis + 1) % 3, b = (normalAxis + 2) % 3;
             Vector3 normal = normalAxis == 0 ? ax : normalAxis == 1 ? ay : az;
             float facing = Vector3.Dot(to, normal);
-            if(Mathf.Abs(facing) < 1e-5f) return f;
+            if(Mathf.Abs(facing) < 1e-5f) return result;
             float t = Vector3.Dot(s.World.MultiplyPoint3x4(s.Center) - s.Listener, normal) / facing;
             // A plane outside the segment is still valid and gives covered 0.
-            f.Valid = true;
-            if(t <= 0 || t >= 1) return f;
+            result.Valid = true;
+            if(t <= 0 || t >= 1) return result;
 
             Vector3 hit = s.Inverse.MultiplyPoint3x4(s.Listener + to * t) - s.Center;
             float scaleA = Mathf.Abs(s.Scale[a]), scaleB = Mathf.Abs(s.Scale[b]);
             float screenRadius = s.Radius * t;
             float radiusA = screenRadius / Mathf.Max(1e-5f, scaleA);
             float radiusB = screenRadius / Mathf.Max(1e-5f, scaleB);
-            if(radiusA <= 1e-5f || radiusB <= 1e-5f) { f.Valid = false; return f; }
+            if(radiusA <= 1e-5f || radiusB <= 1e-5f) { result.Valid = false; return result; }
             float halfA = s.Size[a]*.5f, halfB = s.Size[b]*.5f;
             float ha = hit[a], hb = hit[b];
             float covered = AnalyticOcclusion.DiskRectangle((-halfA - ha) / radiusA, (-halfB - hb) / radiusB,
@@ -507,13 +507,13 @@ namespace ElmeLix
                 structureLow = Mathf.Pow(Mathf.Max(1e-8f,structureLow), s.Strength);
                 structureMid = Mathf.Pow(Mathf.Max(1e-8f,structureMid), s.Strength);
             }
-            f.Covered = covered;
-            f.Bend = bend;
+            result.Covered = covered;
+            result.Bend = bend;
             // Zero strength passes everything. Bend is already 0 through the clamp.
-            f.Low = s.Strength <= 0f ? 1f : structureLow;
-            f.High = s.Strength <= 0f ? 1f : Mathf.Min(structureLow, structureMid);
-            f.Edge = edge;
-            return f;
+            result.Low = s.Strength <= 0f ? 1f : structureLow;
+            result.High = s.Strength <= 0f ? 1f : Mathf.Min(structureLow, structureMid);
+            result.Edge = edge;
+            return result;
         }
 
         internal static void CompleteReady()
@@ -552,7 +552,7 @@ namespace ElmeLix
                 f.AnalyticBendShare = result.Bend;
                 f.LastCoverage = result.Covered; f.LastOcc = result.Covered;
                 // From here the steps mirror Refresh.
-                SpectralPaths.Decode(result.Low, result.High, out float g, out float c);
+                SpectralPaths.Decode(result.Low, result.High, out float gain, out float cutoff);
                 if(!f.AnalyticHasPortal)
                 {
                     float share = Mathf.Clamp01(result.Bend);
@@ -562,11 +562,11 @@ namespace ElmeLix
                 if(f.AnalyticIndirectGain > 0f && result.Covered > 0f)
                 {
                     float fraction = f.AnalyticIndirectGain*Mathf.Sqrt(result.Covered);
-                    SpectralPaths.Combine(g,c,fraction,f.AnalyticIndirectCutoff,out g,out c);
+                    SpectralPaths.Combine(gain,cutoff,fraction,f.AnalyticIndirectCutoff,out gain,out cutoff);
                 }
-                Underwater.Apply(ref g,ref c,f.UnderAmount);
-                if(Mathf.Abs(f.TargetGain-g)>.0001f || Mathf.Abs(f.TargetCutoff-c)>1f)
-                    f.Set(g,c,false);
+                Underwater.Apply(ref gain,ref cutoff,f.UnderAmount);
+                if(Mathf.Abs(f.TargetGain-gain)>.0001f || Mathf.Abs(f.TargetCutoff-cutoff)>1f)
+                    f.Set(gain,cutoff,false);
             }
             // The count is cleared before the state is released, so the next Request starts at
             // index 0.
