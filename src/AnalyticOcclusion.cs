@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ElmeLix
