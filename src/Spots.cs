@@ -98,16 +98,16 @@ namespace ElmeLix
                 // A player's crafting sounds come from the middle of the station.
                 if (c is Player player)
                 {
-                    CraftingStation at = player.GetCurrentCraftingStation();
-                    if (at != null && (list == at.m_craftItemEffects || list == at.m_craftItemDoneEffects
-                        || list == at.m_craftItemDoneFailEffects))
+                    CraftingStation station = player.GetCurrentCraftingStation();
+                    if (station != null && (list == station.m_craftItemEffects || list == station.m_craftItemDoneEffects
+                        || list == station.m_craftItemDoneFailEffects))
                     {
                         // given points at the station even when its middle can't be found.
-                        given = at.transform;
-                        if (Area.CenterOf(at.transform, out Vector3 centre))
+                        given = station.transform;
+                        if (Area.CenterOf(station.transform, out Vector3 centre))
                         {
                             Move(made, root, centre, null);
-                            Note(at.name + " middle", made);
+                            Note(station.name + " middle", made);
                         }
                         return;
                     }
@@ -126,7 +126,7 @@ namespace ElmeLix
                     // sound. Both are null for a character that is not a Humanoid.
                     Transform arm = h != null ? WeaponHand(h, list) ?? ItemSound(h, list) : null;
                     // Limb sounds fall back to the right hand when neither applies.
-                    Transform off = arm ?? h?.GetComponent<VisEquipment>()?.m_rightHand;
+                    Transform hand = arm ?? h?.GetComponent<VisEquipment>()?.m_rightHand;
                     Transform head = c.m_eye;
 
                     // The shown weapon model, whose sweep centre a swing is moved to.
@@ -170,9 +170,9 @@ namespace ElmeLix
                         Transform bone = kind switch
                         {
                             Kind.Ground => null,
-                            Kind.Limb => off ?? head,
+                            Kind.Limb => hand ?? head,
                             Kind.Voice => head,
-                            _ => arm != null ? arm : h is Player ? off : head,
+                            _ => arm != null ? arm : h is Player ? hand : head,
                         };
                         if (bone == null)
                             continue;
@@ -374,11 +374,11 @@ namespace ElmeLix
             tr.position = at;
 
             // Mark it as a localised event.
-            if (go.GetComponent<AudioSource>() is AudioSource ps)
+            if (go.GetComponent<AudioSource>() is AudioSource source)
             {
-                AcousticFilter.For(ps).LocalizedEvent = true;
-                AcousticFilter.For(ps).WeaponSource = false;
-                AcousticFilter.For(ps).AreaKnown = false;
+                AcousticFilter.For(source).LocalizedEvent = true;
+                AcousticFilter.For(source).WeaponSource = false;
+                AcousticFilter.For(source).AreaKnown = false;
             }
             // Without a bone the sound stays at the fixed point and is neither tracked nor passed
             // to PlayerSounds.
