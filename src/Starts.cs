@@ -131,7 +131,7 @@ namespace ElmeLix
             // gives 0.2 s; after 0.15 s of waiting, 0.05 s remains. A delay of zero or less plays
             // at once.
             float delay = f != null && f.Cue || !Plugin.TravelTime.Value ? 0f :
-                Mathf.Min((z.transform.position - Hearing.At).magnitude / 350f, 0.5f) - waited;
+                Mathf.Min((z.transform.position - Hearing.At).magnitude / 350f, Most) - waited;
             if (delay < 0.001f)
             {
                 if (!src.isPlaying) src.Play();
