@@ -234,13 +234,13 @@ namespace ElmeLix
                 bool largeMove = !r.Air && (r.Eye - Hearing.At).sqrMagnitude > 0.0625f;
                 // A geometry change near the path forces a retry every time and does not count
                 // against MoveRetries.
-                bool full = r.Generation != Occlusion.WorldGen &&
+                bool geometryChanged = r.Generation != Occlusion.WorldGen &&
                     Occlusion.ChangedNear(r.Generation, r.Air ? r.To : r.Eye, r.To, 6.1f);
                 bool moved = !r.Air && (r.Origin - pos).sqrMagnitude > 0.0625f;
                 // Movement alone allows only one retry; after that the stale answer is used.
-                if (full || (largeMove || moved) && r.MoveRetries < 1)
+                if (geometryChanged || (largeMove || moved) && r.MoveRetries < 1)
                 {
-                    if (full) s_geometryRetries++;
+                    if (geometryChanged) s_geometryRetries++;
                     else { s_motionRetries++; r.MoveRetries++; }
                     r.Eye = Hearing.At; r.Origin = pos;
                     // Aimed requests keep their target; others follow the emitter.
@@ -271,10 +271,10 @@ namespace ElmeLix
                 AcousticFilter af = r.Z.GetComponent<AcousticFilter>();
                 // Set only across the wall and volume ray reads, and cleared before Resume.
                 Occlusion.Own = af != null && af.ShapeRoot != null ? af.ShapeRoot.root : null;
-                Occlusion.Block air = Occlusion.Block.Clear;
+                Occlusion.Block block = Occlusion.Block.Clear;
                 // The first three commands of a request are its direct rays; volume rays start at
                 // r.First + 3.
-                float occ = Batch.DirectWalls(s_cmds, s_hits, r.First, r.To, ref air, out float gain,
+                float occ = Batch.DirectWalls(s_cmds, s_hits, r.First, r.To, ref block, out float gain,
                     out float cutoff, out float coverage);
                 // Direct and volume paths are averaged as power (gain squared) over VolumeN + 1
                 // paths. A sample counts toward coverage when anything obstructs it. Example:
@@ -285,7 +285,7 @@ namespace ElmeLix
                     float summed = gain * gain;
                     float energy = SpectralPaths.HighEnergy(gain, cutoff);
                     float weightedCoverage = coverage;
-                    float add = occ;
+                    float occSum = occ;
                     for (int v = 0; v < r.VolumeN; v++)
                     {
                         Occlusion.Block sample = Occlusion.Block.Clear;
@@ -295,30 +295,30 @@ namespace ElmeLix
                         energy += SpectralPaths.HighEnergy(sampleGain, sampleCutoff);
                         weightedCoverage += sample.Walls > 0 || sample.Terrain || sample.Soft > 0f ||
                             sample.Through < 1f || sample.BendGain < 1f ? 1f : 0f;
-                        add += sampleOcc;
+                        occSum += sampleOcc;
                         // Keeps the direct block unless it had no wall and a sample did. Otherwise
                         // it only borrows the sample's first box.
-                        if (!air.HasWall && sample.HasWall) air = sample;
-                        else if (air.FirstBox == null && sample.FirstBox != null) air.FirstBox = sample.FirstBox;
+                        if (!block.HasWall && sample.HasWall) block = sample;
+                        else if (block.FirstBox == null && sample.FirstBox != null) block.FirstBox = sample.FirstBox;
                     }
                     float inverse = 1f / (r.VolumeN + 1f);
                     SpectralPaths.Decode(summed * inverse, energy * inverse,
                         out gain, out cutoff);
                     coverage = weightedCoverage * inverse;
-                    occ = add * inverse;
+                    occ = occSum * inverse;
                 }
                 Occlusion.Own = null;
                 if (af != null) af.LastVolumeSamples = r.VolumeN;
-                Occlusion.Resume(r.Z, r.Src, occ, air, gain, cutoff, coverage);
+                Occlusion.Resume(r.Z, r.Src, occ, block, gain, cutoff, coverage);
                 // The analytic box path is tried only for at most one wall, no terrain, nothing
                 // soft, and a known first box.
-                if (air.Walls <= 1 && !air.Terrain && air.Soft <= 0f &&
-                    air.FirstBox != null)
+                if (block.Walls <= 1 && !block.Terrain && block.Soft <= 0f &&
+                    block.FirstBox != null)
                 {
                     af = r.Z.GetComponent<AcousticFilter>();
                     if (af != null)
                     {
-                        AnalyticOcclusion.Bind(af, air.FirstBox.C as BoxCollider, air.FirstBox, r.To);
+                        AnalyticOcclusion.Bind(af, block.FirstBox.C as BoxCollider, block.FirstBox, r.To);
                         if (AnalyticOcclusion.Evaluate(af, r.Eye, r.To,
                             out float aGain, out float aCutoff, out float aCoverage))
                         {
