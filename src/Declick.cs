@@ -188,8 +188,8 @@ namespace ElmeLix
 					while (e < fixes.Count && fixes[e].Pos - fixes[e - 1].Pos <= 272) e++;
 					List<DeclickMath.Fix> group = fixes.GetRange(i, e - i);
 					// Each window takes 136 frames on either side, clamped to the clip.
-					int start = Math.Max(0, group[0].Pos - 136);
-					int end = Math.Min(frames, group[group.Count - 1].Pos + 136);
+					int start = Math.Max(0, group[0].Pos - DeclickMath.Margin);
+					int end = Math.Min(frames, group[group.Count - 1].Pos + DeclickMath.Margin);
 					float[] window = new float[(end - start) * channels];
 					if (!(bool)GetData.Invoke(clip, new object[] { window, start })) continue;
 					float[] one = new float[end - start];
