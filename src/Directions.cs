@@ -179,7 +179,7 @@ namespace ElmeLix {
         // A negative last range marks a fresh slot. Its first sample only records the range.
         if (state.x >= 0f && Dt > 0.0001f) {
           // For example, 1 m in 0.016 s is 62.5 m/s, clamped to 50.
-          float raw = Mathf.Clamp((far - state.x) / Dt, -50f, 50f);
+          float raw = Mathf.Clamp((far - state.x) / Dt, -Doppler.MaxSpeed, Doppler.MaxSpeed);
           // Frame-rate independent smoothing. At Dt = 0.016, alpha = 1 - e^-0.214 ≈ 0.193.
           float alpha = 1f - Mathf.Exp(-Dt / 0.07469f);
           state.y += (raw - state.y) * alpha;
