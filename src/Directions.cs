@@ -102,12 +102,12 @@ namespace ElmeLix {
           if (f.WatchLoop || f.AnalyticActive) {
             // The job stored (Ear - p) / range and the range. Ear minus that direction times the
             // range gives back p. It must use the ear as scheduled, not the current one.
-            Vector3 sj = s_jobEar - new Vector3(e.x, e.y, e.z) * e.w;
+            Vector3 sampled = s_jobEar - new Vector3(e.x, e.y, e.z) * e.w;
             if (f.WatchLoop) {
-              ContinuousEdges.Evaluate(f, Hearing.At, sj);
-              Occlusion.WatchLoop(f, sj, Hearing.At, now);
+              ContinuousEdges.Evaluate(f, Hearing.At, sampled);
+              Occlusion.WatchLoop(f, sampled, Hearing.At, now);
             }
-            if (f.AnalyticActive) AnalyticWorker.Request(f, Hearing.At, sj);
+            if (f.AnalyticActive) AnalyticWorker.Request(f, Hearing.At, sampled);
           }
 
           if (f.Hrtf && f.Placed && (f.FireLoop || f.Kind == AcousticFilter.Kinds.Other
@@ -140,13 +140,13 @@ namespace ElmeLix {
       if (List.Count == 0) return;
       s_jobEar = Hearing.At;
 
-      float now2 = Time.time;
+      float time = Time.time;
       // dt is zero on the first run or after the ear moves over 2 m. A zero dt makes the job skip
       // its rate update, so a jump is not read as speed.
       float dt = s_lastAt >= 0f && (Hearing.At - s_lastEar).sqrMagnitude < 4f
-          ? now2 - s_lastAt : 0f;
+          ? time - s_lastAt : 0f;
       s_lastEar = Hearing.At;
-      s_lastAt = now2;
+      s_lastAt = time;
 
       var job = new Job {
             Pos = listener.position, Ear = Hearing.At, Dt = dt,
@@ -169,11 +169,11 @@ namespace ElmeLix {
         Vector3 p = t.position;
         Dirs[i] = new Vector4(p.x, p.y, p.z, (p - Pos).magnitude);
         // Direction and range to the ear in one pass, off the main thread
-        Vector3 be = Ear - p;
-        float far = be.magnitude;
+        Vector3 toEar = Ear - p;
+        float far = toEar.magnitude;
         // A source within 1 cm of the ear falls back to up.
-        Vector3 be2 = far > 0.01f ? be / far : Vector3.up;
-        Ears[i] = new Vector4(be2.x, be2.y, be2.z, far);
+        Vector3 earDir = far > 0.01f ? toEar / far : Vector3.up;
+        Ears[i] = new Vector4(earDir.x, earDir.y, earDir.z, far);
 
         Vector2 state = Dop[i];
         // A negative last range marks a fresh slot. Its first sample only records the range.
