@@ -1,5 +1,4 @@
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Jobs;
