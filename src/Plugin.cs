@@ -166,9 +166,9 @@ namespace ElmeLix
                 // A source that isn't playing or is nearly silent (below 0.01) isn't worth
                 // carrying.
                 if (src == null || !src.isPlaying || src.volume < 0.01f) return;
-                AudioListener near = AudioMan.instance != null ? AudioMan.instance.GetActiveAudioListener() : null;
+                AudioListener listener = AudioMan.instance != null ? AudioMan.instance.GetActiveAudioListener() : null;
                 ZNetView portal = __instance.GetComponent<ZNetView>();
-                if (near == null || portal == null || portal.GetZDO() == null) return;
+                if (listener == null || portal == null || portal.GetZDO() == null) return;
                 if (Follow.Networked(src.gameObject)) return; // the owner of its ZDO carries its place; no local glide to fight it
                 ZDOID exitId = portal.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal);
                 ZDO exit = ZDOMan.instance.GetZDO(exitId);
@@ -178,7 +178,7 @@ namespace ElmeLix
                 Clear();
                 // The listener's parent, if it has one, is the frame the hum rides in; otherwise
                 // the listener itself is.
-                Take(__instance, fade, src, exit, exitId, player, near.transform.parent != null ? near.transform.parent : near.transform);
+                Take(__instance, fade, src, exit, exitId, player, listener.transform.parent != null ? listener.transform.parent : listener.transform);
             }
         }
 
