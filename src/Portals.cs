@@ -28,13 +28,13 @@ namespace ElmeLix
             // The neighbour map comes from the first direction list seen. Later calls are expected
             // to pass the same directions.
             if (s_nb == null) s_nb = BuildNeighbours(dirs);
-            int set = 0;
+            int upward = 0;
             for (int i = 0; i < all; i++)
             {
                 // Rays slightly below horizontal (y > -0.05) still count as upward. Their count is
                 // the denominator of every Share.
                 bool up = dirs[i].y > -0.05f;
-                if (up) set++;
+                if (up) upward++;
                 Escaped[i] = up && Room.Out(i) && Room.PortalEvidence(i);
                 Label[i] = -1;
             }
@@ -65,11 +65,11 @@ namespace ElmeLix
                     // radius below is dist × tan of that angle. With 8 rays the value is 0.75 and
                     // the radius about 0.88 × dist. At 32 rays it falls to 0 and the 4× cap
                     // applies.
-                    float dist = ring > 0 ? length / ring : meanPath, sin = Mathf.Clamp(1f - rays * RaySolidAngle / (2f * Mathf.PI), -1f, 1f);
+                    float dist = ring > 0 ? length / ring : meanPath, cos = Mathf.Clamp(1f - rays * RaySolidAngle / (2f * Mathf.PI), -1f, 1f);
                     // The opening's radius from the cone it covers, projected out to the walls around it and capped at four times their distance.
-                    float radius = sin <= 0f ? dist * 4f : dist * Mathf.Min(4f, Mathf.Sqrt(1f - sin * sin) / Mathf.Max(1e-6f, sin));
+                    float radius = cos <= 0f ? dist * 4f : dist * Mathf.Min(4f, Mathf.Sqrt(1f - cos * cos) / Mathf.Max(1e-6f, cos));
                     // The Max(1) keeps Share finite when no ray is upward.
-                    Found.Add(new Portal { Dir = dir, Dist = dist, Point = from + dir * dist, Share = (float)rays / Mathf.Max(1, set), Radius = radius });
+                    Found.Add(new Portal { Dir = dir, Dist = dist, Point = from + dir * dist, Share = (float)rays / Mathf.Max(1, upward), Radius = radius });
                 }
             Found.Sort((a, b) => b.Share.CompareTo(a.Share));
             for (int i = 0; i < Found.Count && i < Routes; i++) List.Add(Found[i]);
