@@ -168,10 +168,10 @@ namespace ElmeLix
                 f.Kind = AcousticFilter.Kinds.Ocean;
                 f.Placed = true;
                 f.Physical(Plugin.RealDistance.Value, true);
-                bool sweep = Plugin.Hrtf.Value;
-                if (sweep)
+                bool hrtf = Plugin.Hrtf.Value;
+                if (hrtf)
                     f.TakePanning(src.spread);
-                f.Hrtf = sweep;
+                f.Hrtf = hrtf;
                 // Never narrower than the filter's own width; surrounding sea can only widen it.
                 f.Width = Mathf.Max(f.BaseWidth, Around);
 
@@ -211,10 +211,10 @@ namespace ElmeLix
             // Shade is only called while a sea point is held, so the shore weights belong to the
             // current reading.
             Vector3 to = sea - listener;
-            float cut = to.magnitude;
+            float dist = to.magnitude;
             Vector3 flat = new Vector3(to.x, 0f, to.z);
             // The sea straight overhead or at the listener: nothing to shade.
-            if (cut < 0.1f || flat.sqrMagnitude < 0.0001f)
+            if (dist < 0.1f || flat.sqrMagnitude < 0.0001f)
             {
                 f.Set(1f, 22000f, false);
                 f.Routed = false;
@@ -272,8 +272,8 @@ namespace ElmeLix
             // Routed only when some open path direction was found.
             f.Routed = pathTo.sqrMagnitude > 0f;
             // Heard from half way between the voice and the open path.
-            f.RoutePoint = listener + Vector3.Slerp(to / cut,
-                pathTo.sqrMagnitude > 0f ? pathTo : to / cut, 0.5f) * cut;
+            f.RoutePoint = listener + Vector3.Slerp(to / dist,
+                pathTo.sqrMagnitude > 0f ? pathTo : to / dist, 0.5f) * dist;
         }
 
         private static void Cast(Vector3 from)
