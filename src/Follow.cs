@@ -86,15 +86,15 @@ internal static class Follow
 
             // Only attributed while our own patched swing or craft is running, so there is nothing to disturb
             // when the game plays these somewhere else.
-            bool player = Interaction.Acting;
+            bool acting = Interaction.Acting;
 
             foreach (GameObject v in __result)
             {
                 if (v == null || v.GetComponent<ZSFX>() == null) continue;
-                AudioSource? mine = v.GetComponent<AudioSource>();
-                if (mine == null) continue;
-                AcousticFilter f = AcousticFilter.For(mine);
-                f.MadeByYou = player && Interaction.Near(v.transform.position);
+                AudioSource? src = v.GetComponent<AudioSource>();
+                if (src == null) continue;
+                AcousticFilter f = AcousticFilter.For(src);
+                f.MadeByYou = acting && Interaction.Near(v.transform.position);
                 if (f.MadeByYou) f.Touch = Interaction.Last;
             }
 
@@ -208,11 +208,11 @@ internal static class Follow
 
                 // The corpse if there is one, otherwise the thing the sound was made against, otherwise the
                 // player the sound belongs to.
-                Transform? d = corpse != null ? corpse
+                Transform? anchor = corpse != null ? corpse
                     : owner != null ? owner
                     : v.GetComponent<AcousticFilter>()?.Player;
                 // Sounds whose owner never moves are not tracked, nor any with placement off.
-                if (!Plugin.Placement.Value || d == null || !Moves(d)) continue;
+                if (!Plugin.Placement.Value || anchor == null || !Moves(anchor)) continue;
                 // A ParentConstraint already moves it, and Tracked keeps one entry per sound.
                 if (v.GetComponent<ParentConstraint>() != null || Tracked(v.transform)) continue;
                 // Example: an owner at (10,0,0) with no rotation and a sound at (10,2,0) give an
@@ -221,8 +221,8 @@ internal static class Follow
                 Items.Add(new Item
                 {
                     Sound = v.transform,
-                    Owner = d,
-                    Offset = d.InverseTransformPoint(v.transform.position),
+                    Owner = anchor,
+                    Offset = anchor.InverseTransformPoint(v.transform.position),
                 });
             }
         }
