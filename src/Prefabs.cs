@@ -32,12 +32,12 @@ namespace ElmeLix
             }
             // The other spatial sources on prefabs, except those playing through the interface mixer.
             int others = 0;
-            AudioMan m = AudioMan.instance;
+            AudioMan audio = AudioMan.instance;
             foreach (AudioSource s in Resources.FindObjectsOfTypeAll<AudioSource>())
             {
                 // Mostly 2D sources (spatial blend below 0.5) are left alone.
                 if (s == null || s.gameObject.scene.IsValid() || s.spatialBlend < 0.5f) continue;
-                if (m != null && m.m_guiMixer != null && s.outputAudioMixerGroup == m.m_guiMixer) continue;
+                if (audio != null && audio.m_guiMixer != null && s.outputAudioMixerGroup == audio.m_guiMixer) continue;
                 if (s.GetComponent<ZSFX>() != null || s.GetComponent<AcousticFilter>() != null) continue;
                 s.gameObject.AddComponent<AcousticFilter>().Active = false;
                 others++;

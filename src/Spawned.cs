@@ -14,15 +14,15 @@ internal static class Spawned
     internal static void Take(GameObject root)
     {
         if (!Plugin.Enabled.Value || root == null) return;
-        var gui = AudioMan.instance;
+        var audio = AudioMan.instance;
         // Inactive children are included, so sounds switched on later are covered too.
         foreach (var src in root.GetComponentsInChildren<AudioSource>(true))
         {
             // Sources that already carry a filter are skipped, so repeated calls for the same root
             // add nothing twice.
             if (src == null || src.GetComponent<AcousticFilter>() != null) continue;
-            if (gui != null && gui.m_guiMixer != null && src.outputAudioMixerGroup == gui.m_guiMixer) continue;
-            (src.gameObject.AddComponent<AcousticFilter>()).Active = false;
+            if (audio != null && audio.m_guiMixer != null && src.outputAudioMixerGroup == audio.m_guiMixer) continue;
+            src.gameObject.AddComponent<AcousticFilter>().Active = false;
             s_sources++;
         }
         foreach (var z in root.GetComponentsInChildren<AudioReverbZone>(true))
