@@ -40,15 +40,15 @@ namespace ElmeLix
         internal static void Find(Vector3 from, Vector3[] dirs, Unity.Collections.NativeArray<RaycastHit> hits, float enclosure, float meanPath)
         {
             List.Clear();
-            if (enclosure < 0.35f) return;
+            if (enclosure < MinEnclosure) return;
             int n = dirs.Length;
             if (s_nb == null) s_nb = BuildNeighbours(dirs);
-            int downs = 0;
+            int upward = 0;
             for (int i = 0; i < n; i++)
             {
-                bool down = dirs[i].y > -0.05f;
-                if (down) downs++;
-                Escaped[i] = down && hits[i].collider == null;
+                bool up = dirs[i].y > -0.05f;
+                if (up) upward++;
+                Escaped[i] = up && hits[i].collider == null;
                 Label[i] = -1;
             }
             Found.Clear();
@@ -75,7 +75,7 @@ namespace ElmeLix
                 float dist = wallN > 0 ? wallD / wallN : meanPath;
                 // Share is the group's fraction of the counted rays. For example, 5 of 20 rays
                 // gives 0.25. Max(1, …) keeps an empty count from dividing by zero.
-                Found.Add(new Portal { Dir = dir, Dist = dist, Point = from + dir * dist, Share = (float)count / Mathf.Max(1, downs) });
+                Found.Add(new Portal { Dir = dir, Dist = dist, Point = from + dir * dist, Share = (float)count / Mathf.Max(1, upward) });
             }
             Found.Sort((a, b) => b.Share.CompareTo(a.Share));
             // Only the four largest openings are kept.
