@@ -240,12 +240,12 @@ namespace ElmeLix
                 return;
             }
             NativeArray<byte> px = req.GetData<byte>();
-            int dark = 0;
+            int covered = 0;
             for (int i = 0; i < px.Length; i++)
                 if (px[i] > 127)
-                    dark++;
+                    covered++;
             // Pixels above 127 are covered: 12288 covered of 16384 leaves 0.25 open.
-            float open = 1f - (float)dark / px.Length;
+            float open = 1f - (float)covered / px.Length;
             if (open < MinOpen)
                 open = 0f;
             Measured[key] = open;
