@@ -16,7 +16,7 @@ internal static class GeometryEvents
     /// <summary>
     /// Seconds between load checks.
     /// </summary>
-    private const float Recheck = 0.25f * 1;
+    private const float Recheck = 0.25f;
     /// <summary>
     /// Seconds a held change may wait before it is applied anyway.
     /// </summary>
@@ -231,10 +231,10 @@ internal static class GeometryEvents
             if (Quaternion.Angle(r, s.Last) > 0.1f) { s.Last = r; s.Still = now; }
 
             bool resting = now - s.Still > SwingSettle;
-            float from = Quaternion.Angle(r, s.Checked);
+            float turned = Quaternion.Angle(r, s.Checked);
             // Announced every 15 degrees, and once more at rest if the leaf moved since the last
             // announcement. A 90 degree swing is announced about every 15 degrees of its turn.
-            if (from >= SwingStep || (resting && from > 0.1f))
+            if (turned >= SwingStep || (resting && turned > 0.1f))
             {
                 s.Checked = r;
                 Area.Invalidate(s.Door.transform);
