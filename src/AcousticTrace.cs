@@ -39,7 +39,7 @@ namespace ElmeLix
         /// The modulo in RecordGeometry and EmitGeometryChanges uses EventHistory, so this length
         /// must stay equal to it.
         /// </summary>
-        private static readonly WorldChange[] WorldChanges = new WorldChange[64];
+        private static readonly WorldChange[] WorldChanges = new WorldChange[EventHistory];
         private static readonly int[] SignificantIndex = new int[TransitionLogLimit];
         private static readonly float[] SignificantWeight = new float[TransitionLogLimit];
         private static int s_write, s_count, s_dropped;
@@ -161,10 +161,10 @@ namespace ElmeLix
         /// </summary>
         private static int LoopPriority(string clip)
         {
-            string text = clip.ToLowerInvariant();
-            if (text.Contains("fire") || text.Contains("brazier") || text.Contains("sconce")) return 3;
-            if (text.Contains("propeller") || text.Contains("linen")
-                || text.Contains("spinning") || text.Contains("windmill")) return 2;
+            string lower = clip.ToLowerInvariant();
+            if (lower.Contains("fire") || lower.Contains("brazier") || lower.Contains("sconce")) return 3;
+            if (lower.Contains("propeller") || lower.Contains("linen")
+                || lower.Contains("spinning") || lower.Contains("windmill")) return 2;
             return 0;
         }
 
