@@ -106,8 +106,8 @@ namespace ElmeLix
             MoreVoices();
 
             // The stream is disposed as soon as Ears.Load returns.
-            using (Stream kemar = typeof(Plugin).Assembly.GetManifestResourceStream("ku100.bin"))
-                Ears.Load(kemar);
+            using (Stream ku100 = typeof(Plugin).Assembly.GetManifestResourceStream("ku100.bin"))
+                Ears.Load(ku100);
             Ears.Use(AudioSettings.outputSampleRate);
             m_harmony = new Harmony(Guid);
             m_harmony.PatchAll(typeof(Plugin).Assembly);
